@@ -82,7 +82,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
 
     public async Task<string?> InstallExtensionPackageAsync(string packagePath)
     {
-        if (!ExtensionPolicy.IsPackagePath(packagePath))
+        if (!ExtensionPackage.IsPackageFile(packagePath))
         {
             Toast?.Invoke(this, "请选择 CRX 或 ZIP 扩展包");
             return null;
@@ -97,11 +97,11 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             var installedFolder = ExtensionPackageInstaller.Install(packagePath, destination, overwrite: true);
             var manifest = ExtensionManifest.Load(installedFolder)
                 ?? throw new InvalidDataException("扩展包缺少有效 manifest.json");
-            // The id comes from the package path, not from the extracted folder. Any failure from
-            // the installer or the manifest check below ends in the catch, which shows the message
-            // and returns null.
+            // The id comes from the manifest name and the package file name, as ExtensionPackage
+            // derives it, not from the extracted folder. Any failure from the installer or the
+            // manifest check below ends in the catch, which shows the message and returns null.
             var record = RegisterExtension(manifest, ExtensionSourceKind.Packaged, installedFolder,
-                ExtensionPolicy.IdForPackaged(packagePath));
+                ExtensionPolicy.IdForPackage(manifest.Name, Path.GetFileName(packagePath)));
             await InstallIntoProfilesAsync(record);
             await AfterExtensionChangeAsync();
             Toast?.Invoke(this, $"已安装扩展包：{manifest.Name}");
@@ -158,17 +158,17 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         try
         {
             var safe = ExtensionPolicy.SafeFullPath(scriptPath);
-            // The wrapper folder name is the sanitized script stem, a dash and the absolute hash
-            // in hex. Format "x8" pads to at least eight digits, so a hash of 255 gives the suffix
-            // "000000ff".
+            // The id comes from the script's @namespace and @name, as UserScriptParser derives it,
+            // not from the generated folder.
+            var parsed = UserScriptParser.Parse(File.ReadAllText(safe));
+            var id = ExtensionPolicy.IdForUserScript(parsed.Namespace, parsed.Name);
+            // The wrapper folder name is the sanitized script stem, a dash and the id, so the
+            // same script lands in the same folder on every run.
             var folder = Path.Combine(AppPaths.BrowserExtensionsFolder,
-                ExtensionPolicy.SafeDirectoryName(Path.GetFileNameWithoutExtension(safe)) + "-" +
-                Math.Abs(ExtensionPolicy.SafeFullPath(safe).GetHashCode()).ToString("x8"));
+                ExtensionPolicy.SafeDirectoryName(Path.GetFileNameWithoutExtension(safe)) + "-" + id);
             var installedFolder = ExtensionPackageInstaller.InstallUserScript(safe, folder, overwrite: true);
             var manifest = ExtensionManifest.Load(installedFolder)
                 ?? throw new InvalidDataException("脚本包装失败");
-            // The returned id is taken from the script path, not from the generated folder.
-            var id = ExtensionPolicy.IdForUserScript(safe);
             var record = RegisterExtension(manifest, ExtensionSourceKind.UserScript, installedFolder, id);
             await InstallIntoProfilesAsync(record);
             await AfterExtensionChangeAsync();

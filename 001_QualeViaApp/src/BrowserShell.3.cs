@@ -239,15 +239,15 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         switch (status)
         {
             case CoreWebView2WebErrorStatus.CannotConnect:
-                return SecureConnectionFault.CannotConnect;
+                return SecureConnectionFault.ConnectionRefused;
             case CoreWebView2WebErrorStatus.ConnectionAborted:
             case CoreWebView2WebErrorStatus.ConnectionReset:
             case CoreWebView2WebErrorStatus.Disconnected:
-                return SecureConnectionFault.ConnectionAbortedOrReset;
+                return SecureConnectionFault.ConnectionReset;
             case CoreWebView2WebErrorStatus.Timeout:
                 return SecureConnectionFault.Timeout;
             case CoreWebView2WebErrorStatus.ServerUnreachable:
-                return SecureConnectionFault.EndpointUnavailable;
+                return SecureConnectionFault.ServerUnreachable;
             case CoreWebView2WebErrorStatus.ErrorHttpInvalidServerResponse:
                 return SecureConnectionFault.InvalidServerResponse;
             // All five certificate statuses, including an error in the client certificate, share
@@ -737,7 +737,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             SourceUrl = operation.Uri,
             FileName = Path.GetFileName(target),
             FilePath = target,
-            State = DownloadState.InProgress,
+            State = DownloadState.Downloading,
             TotalBytes = (long)(operation.TotalBytesToReceive ?? 0),
             ReceivedBytes = operation.BytesReceived,
         };
@@ -788,12 +788,12 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             DownloadState state = operation.State switch
             {
                 CoreWebView2DownloadState.Completed => DownloadState.Completed,
-                CoreWebView2DownloadState.Interrupted => DownloadState.Interrupted,
-                _ => DownloadState.InProgress,
+                CoreWebView2DownloadState.Interrupted => DownloadState.Failed,
+                _ => DownloadState.Downloading,
             };
 
             // A download the user paused still reports InProgress.
-            if (record.IsUserPaused && state == DownloadState.InProgress)
+            if (record.IsUserPaused && state == DownloadState.Downloading)
             {
                 state = DownloadState.Paused;
             }

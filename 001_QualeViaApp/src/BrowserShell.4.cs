@@ -44,7 +44,7 @@ namespace QualeVia.App
                 CoreWebView2PermissionKind.Camera => SitePermissionKind.Camera,
                 CoreWebView2PermissionKind.Microphone => SitePermissionKind.Microphone,
                 CoreWebView2PermissionKind.Geolocation => SitePermissionKind.Location,
-                CoreWebView2PermissionKind.ClipboardRead => SitePermissionKind.ClipboardRead,
+                CoreWebView2PermissionKind.ClipboardRead => SitePermissionKind.Clipboard,
                 _ => null
             };
             // Any other permission kind is denied at once, with no prompt and nothing stored.
@@ -106,7 +106,7 @@ namespace QualeVia.App
             int activeIndex = _activeTab != null && !_activeTab.IsPrivate
                 ? Math.Max(0, persistent.IndexOf(_activeTab)) : 0;
             // The Sanitized() result, not the raw snapshot, is what gets saved.
-            SessionSnapshot snapshot = new()
+            SessionSnapshot snapshot = new SessionSnapshot
             {
                 Tabs = persistent.Select(tab => new TabSnapshot { Url = tab.Url, Title = tab.Title, IsDesktop = tab.IsDesktop,
                     IsPinned = tab.IsPinned, IsMuted = tab.IsMuted, IsReader = tab.IsReader, Zoom = tab.Zoom, ScrollY = tab.ScrollY, ProfileName = tab.ProfileName, Pane = tab.PaneIndex }).ToList(),
@@ -351,7 +351,7 @@ namespace QualeVia.App
             if (kinds.HasFlag(BrowsingDataKinds.Cache)) result |= CoreWebView2BrowsingDataKinds.DiskCache;
             if (kinds.HasFlag(BrowsingDataKinds.History)) result |= CoreWebView2BrowsingDataKinds.BrowsingHistory;
             if (kinds.HasFlag(BrowsingDataKinds.Downloads)) result |= CoreWebView2BrowsingDataKinds.DownloadHistory;
-            if (kinds.HasFlag(BrowsingDataKinds.Passwords)) result |= CoreWebView2BrowsingDataKinds.PasswordAutosave | CoreWebView2BrowsingDataKinds.GeneralAutofill;
+            if (kinds.HasFlag(BrowsingDataKinds.FormData)) result |= CoreWebView2BrowsingDataKinds.PasswordAutosave | CoreWebView2BrowsingDataKinds.GeneralAutofill;
             if (kinds.HasFlag(BrowsingDataKinds.SiteSettings)) result |= CoreWebView2BrowsingDataKinds.Settings;
             return result;
         }
@@ -399,7 +399,7 @@ namespace QualeVia.App
             ExtensionPackage.Result install = ExtensionPackage.Install(packagePath, AppPaths.ExtensionPackagesFolder, out string error);
             if (install == null) { Toast?.Invoke(this, error); return null; }
             // The extension id is derived from the manifest name and the package's file name.
-            InstalledExtension extension = RegisterExtension(install.Manifest, ExtensionSourceKind.PackageFolder,
+            InstalledExtension extension = RegisterExtension(install.Manifest, ExtensionSourceKind.Packaged,
                 install.FolderPath, ExtensionPolicy.IdForPackage(install.Manifest.Name, Path.GetFileName(packagePath)));
             // Profile installation and the change handling both finish before the success toast,
             // and the new id is returned; failure paths return null.

@@ -96,12 +96,12 @@ public partial class MainWindow
                 // the older cloud copy. Only ok, version and error of the retry are read, so a
                 // second conflict ends as a failure message.
                 var retry = await _account.PushSettingsAsync(payload, conflict.Version);
-                if (retry.ok)
+                if (retry.Success)
                 {
-                    _shell.MarkSettingsSynced(retry.version);
+                    _shell.MarkSettingsSynced(retry.Version);
                     AccountMessage.Text = "设置已同步";
                 }
-                else AccountMessage.Text = retry.error ?? "设置同步失败";
+                else AccountMessage.Text = retry.Error ?? "设置同步失败";
                 return;
             }
 

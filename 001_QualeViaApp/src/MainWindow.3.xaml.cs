@@ -162,7 +162,7 @@ public partial class MainWindow : Window
         {
             HomePage.Bind(_shell, home.IsPrivate);
         }
-        SyncPanes(forceHome: true);
+        SyncPanes(forceHomeBind: true);
     }
 
     /// <summary>
@@ -755,7 +755,7 @@ public partial class MainWindow : Window
 
     public void OpenStarForSmoke() => OnStarClick(this, new RoutedEventArgs());
 
-    public void RefreshHomeForSmoke() => SyncPanes(forceHome: true);
+    public void RefreshHomeForSmoke() => SyncPanes(forceHomeBind: true);
 
     public StartPage HomeForSmoke => HomePage;
 

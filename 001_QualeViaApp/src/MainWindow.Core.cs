@@ -54,7 +54,7 @@ public partial class MainWindow
         // The shell opens the tab with a null first argument and fixed flags; a full chrome render
         // follows so the tab strip includes the new tab.
         await _shell.NewTabAsync(null, isPrivate, true, false);
-        SyncChrome(fullRender: true);
+        SyncChrome(forceHomeBind: true);
         // Only normal tabs get the address box focused with its text selected, so typing replaces
         // it at once; private tabs skip this.
         if (!isPrivate)
@@ -119,7 +119,7 @@ public partial class MainWindow
             // whole chrome is rebuilt rather than partly synced.
             _shell.ShowHome(tab);
             _homeDirty = true;
-            SyncChrome(fullRender: true);
+            SyncChrome(forceHomeBind: true);
         }
     }
 
@@ -333,7 +333,7 @@ public partial class MainWindow
         // Navigation is awaited before the home view is marked dirty and the chrome partly synced.
         await _shell.NavigateAsync(tab, target);
         _homeDirty = true;
-        SyncChrome(fullRender: false);
+        SyncChrome(forceHomeBind: false);
     }
 
     /// <summary>
@@ -368,7 +368,7 @@ public partial class MainWindow
         var tab = _shell.ActiveTab;
         if (tab == null) return;
         await _shell.ToggleReaderAsync(tab);
-        SyncChrome(fullRender: false);
+        SyncChrome(forceHomeBind: false);
     }
 
     private async void OnDesktopMenu(object sender, RoutedEventArgs e)
@@ -378,7 +378,7 @@ public partial class MainWindow
         if (tab != null)
         {
             await _shell.ToggleDesktopAsync(tab);
-            SyncChrome(fullRender: false);
+            SyncChrome(forceHomeBind: false);
         }
     }
 
@@ -429,7 +429,7 @@ public partial class MainWindow
         _shell.AddBookmark(tab, StarTitleBox.Text, folderId, StarFavoriteBox.IsChecked ?? false);
         StarPopup.IsOpen = false;
         _homeDirty = true;
-        SyncChrome(fullRender: false);
+        SyncChrome(forceHomeBind: false);
     }
 
     private void OnRemoveStar(object sender, RoutedEventArgs e)
@@ -441,7 +441,7 @@ public partial class MainWindow
             _shell.RemoveBookmark(new Bookmark { Url = tab.Url });
             StarPopup.IsOpen = false;
             _homeDirty = true;
-            SyncChrome(fullRender: false);
+            SyncChrome(forceHomeBind: false);
         }
     }
 
@@ -452,7 +452,7 @@ public partial class MainWindow
     private void OnZoomIn(object sender, RoutedEventArgs e)
     {
         _shell.ZoomIn();
-        SyncChrome(fullRender: false);
+        SyncChrome(forceHomeBind: false);
         // An open site popup is refreshed through UpdateShield after the zoom change.
         if (SitePopup.IsOpen) UpdateShield();
     }
@@ -460,7 +460,7 @@ public partial class MainWindow
     private void OnZoomOut(object sender, RoutedEventArgs e)
     {
         _shell.ZoomOut();
-        SyncChrome(fullRender: false);
+        SyncChrome(forceHomeBind: false);
         if (SitePopup.IsOpen) UpdateShield();
     }
 
@@ -468,7 +468,7 @@ public partial class MainWindow
     {
         MenuPopup.IsOpen = false;
         _shell.ResetZoom();
-        SyncChrome(fullRender: false);
+        SyncChrome(forceHomeBind: false);
     }
 
     private void OnFindMenu(object sender, RoutedEventArgs e)

@@ -32,8 +32,8 @@ public partial class MainWindow : Window
     /// </summary>
     private readonly BrowserShell _shell = new();
     /// <summary>
-    /// In smoke mode the missing-engine prompt and the wallpaper refresh are skipped, the shell is
-    /// told no web view is available, and SmokeRunner runs once startup is done.
+    /// In smoke mode the missing-engine prompt and the wallpaper refresh are skipped, the shell starts
+    /// without restoring the last session, and SmokeRunner runs once startup is done.
     /// </summary>
     private readonly bool _smoke;
     /// <summary>
@@ -44,7 +44,8 @@ public partial class MainWindow : Window
     private readonly bool _initialPrivate;
     private readonly BingWallpaperService _bingWallpapers = new();
     private readonly UpdateService _updates = new();
-    private readonly AccountService _account = new();
+    // QUALEVIA_ACCOUNT_URL (base URLs split by ";") overrides the built-in sync server addresses.
+    private readonly AccountService _account = new((Environment.GetEnvironmentVariable("QUALEVIA_ACCOUNT_URL") ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
     private readonly DispatcherTimer _toastTimer;
     private readonly DispatcherTimer _findTimer;
     private readonly DispatcherTimer _suggestionCloseTimer;
@@ -61,7 +62,6 @@ public partial class MainWindow : Window
     private Guid? _boundHomeTab2;
     private bool _homeDirty = true;
     private bool _syncingAddress;
-    private bool _syncingSettings;
     /// <summary>
     /// Guards OnLoaded, since WPF can raise Loaded more than once and the shell must be wired and
     /// initialized only once.
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
                 continue;
             }
 
-            await _shell.NewTabAsync(target, inPrivate: _initialPrivate, activate: true);
+            await _shell.NewTabAsync(target, isPrivate: _initialPrivate, activate: true);
         }
     }
 
@@ -279,7 +279,7 @@ public partial class MainWindow : Window
         {
             // If initialization fails, an error is shown and the method returns, so no timers
             // start and the window stays open with empty chrome.
-            await _shell.InitializeAsync(dotNetWebViewAvailable: !_smoke);
+            await _shell.InitializeAsync(restoreSession: !_smoke);
         }
         catch (Exception ex)
         {
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
         SidebarPanel.Visibility = _shell.Settings.SidebarVisible ? Visibility.Visible : Visibility.Collapsed;
         if (_shell.Settings.SidebarVisible) PopulateSidebar();
         UpdateSidebarChrome();
-        SyncChrome(force: true);
+        SyncChrome(forceHomeBind: true);
         UpdateDownloadsChrome();
         UpdateMemoryState();
         PositionOverlays();
@@ -331,7 +331,7 @@ public partial class MainWindow : Window
         if (_initialTargets.Count > 0)
             await OpenStartupTargetsAsync(_initialTargets);
 
-        if (_smoke) await SmokeRunner.RunAsync(this, _shell);
+        if (_smoke) await SmokeRunner.RunAsync(_shell, this);
     }
 
     private static void SaveNoop()
@@ -482,7 +482,7 @@ public partial class MainWindow : Window
         if (_observedTab is not null) _observedTab.PropertyChanged -= OnActiveTabPropertyChanged;
         _observedTab = tab;
         if (_observedTab is not null) _observedTab.PropertyChanged += OnActiveTabPropertyChanged;
-        SyncChrome(force: true);
+        SyncChrome(forceHomeBind: true);
     }
 
     /// <summary>

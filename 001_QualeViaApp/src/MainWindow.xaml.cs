@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     /// Returns without touching anything when there is no active tab. forceHomeBind is passed on to
     /// SyncPanes so the start pages are rebound even if they already show the same tab.
     /// </summary>
-    private void SyncChrome(bool forceHomeBind)
+    private void SyncChrome(bool forceHomeBind = false)
     {
         var tab = _shell.ActiveTab;
         if (tab is null) return;
@@ -261,9 +261,9 @@ public partial class MainWindow : Window
                 {
                     SitePermissionKind.Camera => "摄像头",
                     SitePermissionKind.Microphone => "麦克风",
-                    SitePermissionKind.Geolocation => "位置",
+                    SitePermissionKind.Location => "位置",
                     SitePermissionKind.Notifications => "通知",
-                    SitePermissionKind.ClipboardRead => "剪贴板",
+                    SitePermissionKind.Clipboard => "剪贴板",
                     _ => "权限"
                 };
                 return name + (grant.Allowed ? "：允许" : "：阻止");

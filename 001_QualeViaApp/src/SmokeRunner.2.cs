@@ -226,7 +226,7 @@ public static partial class SmokeRunner
             CaptureWindow(window, Path.Combine(smokeFolder, "01d-wallpaper.png"));
             // Setting the mode to Off with an empty path clears the custom image, so the home
             // screenshots that follow are not affected by it.
-            shell.SetWallpaper(WallpaperMode.Off, string.Empty);
+            shell.SetWallpaper(WallpaperMode.None, string.Empty);
             window.RefreshHomeForSmoke();
 
             // 自定义快速访问：添加后必须排在最前，删除后必须消失。
@@ -387,7 +387,7 @@ public static partial class SmokeRunner
                 // The manifest gave version 1.2.0 and host_permissions for all URLs. The shell
                 // must keep that version, mark the source as a directory install, store a
                 // 16-character fingerprint and keep at least one host permission.
-                if (info == null || info.Version != "1.2.0" || info.Source != ExtensionSourceKind.Directory ||
+                if (info == null || info.Version != "1.2.0" || info.Source != ExtensionSourceKind.Unpacked ||
                     info.Fingerprint.Length != 16 || info.HostPermissions.Count == 0)
                     failures.Add("extension manifest metadata was not recorded");
 
@@ -656,7 +656,7 @@ public static partial class SmokeRunner
             var packaged = packagedId != null ? shell.Extensions.FindById(packagedId) : null;
             // The packaged install must be recorded as a utility package, and its manifest must
             // exist in the folder the registry points to.
-            results["extensionPackagedInstalled"] = packaged is { Source: ExtensionSourceKind.UtilityPackage } &&
+            results["extensionPackagedInstalled"] = packaged is { Source: ExtensionSourceKind.Packaged } &&
                                                     File.Exists(Path.Combine(packaged.DirectoryPath, "manifest.json"));
             if (results["extensionPackagedInstalled"] is not true) failures.Add("packaged extension install failed");
 
@@ -820,14 +820,14 @@ public static partial class SmokeRunner
             CaptureWindow(window, Path.Combine(smokeFolder, "07-home-favorites.png"));
 
             // 壁纸渲染
-            shell.SetWallpaper(WallpaperMode.Gradient, string.Empty);
+            shell.SetWallpaper(WallpaperMode.Accent, string.Empty);
             window.RefreshHomeForSmoke();
             await Task.Delay(500);
             CaptureWindow(window, Path.Combine(smokeFolder, "07b-wallpaper.png"));
             // This value is always true; the wallpaper result is only visible in the screenshot
             // taken above.
             results["wallpaperRendered"] = true;
-            shell.SetWallpaper(WallpaperMode.Default, string.Empty);
+            shell.SetWallpaper(WallpaperMode.None, string.Empty);
             window.RefreshHomeForSmoke();
             await Task.Delay(300);
 

@@ -5,6 +5,7 @@
  * file and falls back to inline tables. Because Token reads IsDark, Apply must set the flag before
  * it builds any brush.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using QualeVia.Core.Models;

@@ -5,6 +5,8 @@
  * Failures come back as a message in the tuple instead of as exceptions.
  */
 using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using QualeVia.Core.Models;
 

@@ -32,7 +32,16 @@ public static class ExtensionPackage
     /// 把 .crx 或 .zip 扩展程序包解压安装到 <paramref name="destinationRoot"/> 下面的目录，
     /// 失败返回 null 并把原因写进 error。
     /// </summary>
-    public static Result? Install(string packagePath, string destinationRoot, out string error)
+    public static Result? Install(string packagePath, string destinationRoot, out string error) =>
+        Install(packagePath, destinationRoot, destinationFolder: null, overwrite: true, out error);
+
+    /// <summary>
+    /// With <paramref name="destinationFolder"/> null the install goes to an id-named folder under
+    /// <paramref name="destinationRoot"/>; otherwise to exactly that folder. An existing target is
+    /// replaced only when <paramref name="overwrite"/> is set.
+    /// </summary>
+    internal static Result? Install(string packagePath, string destinationRoot, string? destinationFolder,
+        bool overwrite, out string error)
     {
         error = string.Empty;
         var source = ExtensionPolicy.SafeFullPath(packagePath);
@@ -75,14 +84,19 @@ public static class ExtensionPackage
                 error = "程序包里的 manifest.json 无效";
                 return null;
             }
-            // The install folder is named by an id derived from the manifest name and the package
-            // file name.
-            var id = ExtensionPolicy.IdForPackage(manifest.Name, Path.GetFileName(source));
-            var destination = Path.Combine(destinationRoot, id);
-            // Directory.Move fails when the target exists, so an earlier install under the same id
-            // is deleted and replaced.
+            // Without an exact folder, the install folder is named by an id derived from the
+            // manifest name and the package file name.
+            var destination = destinationFolder
+                ?? Path.Combine(destinationRoot, ExtensionPolicy.IdForPackage(manifest.Name, Path.GetFileName(source)));
+            // Directory.Move fails when the target exists, so an earlier install there is deleted
+            // and replaced, unless the caller asked not to overwrite it.
             if (Directory.Exists(destination))
             {
+                if (!overwrite)
+                {
+                    error = "安装目录已存在";
+                    return null;
+                }
                 Directory.Delete(destination, recursive: true);
             }
             // The root is moved out of staging before the finally block deletes staging, so the

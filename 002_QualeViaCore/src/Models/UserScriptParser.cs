@@ -15,7 +15,10 @@ namespace QualeVia.Core.Models;
 /// <summary>Parses userscript metadata blocks into extension manifests.</summary>
 public static class UserScriptParser
 {
-    public static ParsedUserScript Parse(string scriptContent, string fallbackName = "自定义用户脚本")
+    /// <summary>The name a script without @name gets.</summary>
+    public const string DefaultName = "自定义用户脚本";
+
+    public static ParsedUserScript Parse(string scriptContent, string fallbackName = DefaultName)
     {
         // A null script is treated as empty, which leaves the fallback name and only the universal
         // match.
@@ -159,13 +162,32 @@ public static class UserScriptParser
         string source,
         string fallbackName,
         string destinationRoot,
+        out string error) =>
+        Install(source, fallbackName, destinationRoot, destinationFolder: null, overwrite: true, out error);
+
+    /// <summary>
+    /// With <paramref name="destinationFolder"/> null the script goes to an id-named folder under
+    /// <paramref name="destinationRoot"/>; otherwise to exactly that folder. An existing folder is
+    /// replaced only when <paramref name="overwrite"/> is set.
+    /// </summary>
+    internal static ExtensionPackage.Result? Install(
+        string source,
+        string fallbackName,
+        string destinationRoot,
+        string? destinationFolder,
+        bool overwrite,
         out string error)
     {
         error = string.Empty;
         var parsed = Parse(source, fallbackName);
         var manifest = BuildManifest(parsed);
-        var id = ExtensionPolicy.IdForUserScript(parsed.Namespace, parsed.Name);
-        var folder = Path.Combine(destinationRoot, id);
+        var folder = destinationFolder
+            ?? Path.Combine(destinationRoot, ExtensionPolicy.IdForUserScript(parsed.Namespace, parsed.Name));
+        if (!overwrite && Directory.Exists(folder))
+        {
+            error = "安装目录已存在";
+            return null;
+        }
         try
         {
             // Deleting an existing folder first makes a reinstall under the same namespace and

@@ -24,7 +24,7 @@ public sealed class DownloadStore
 
     public IReadOnlyList<DownloadRecord> Entries => _entries;
     public int Count => _entries.Count;
-    public bool HasActive => _entries.Any(entry => entry.State is DownloadState.Pending or DownloadState.Running);
+    public bool HasActive => _entries.Any(entry => entry.State is DownloadState.Paused or DownloadState.Downloading);
 
     /// <summary>
     /// A record without a positive CreatedAtUnix gets the current time. It then goes to the front
@@ -45,10 +45,10 @@ public sealed class DownloadStore
     public bool Remove(string id) => _entries.RemoveAll(entry => entry.Id.Equals(id, StringComparison.Ordinal)) > 0;
 
     /// <summary>
-    /// Returns how many records were removed; Pending and Running downloads are kept.
+    /// Returns how many records were removed; Paused and Downloading records are kept.
     /// </summary>
     public int ClearCompleted() =>
-        _entries.RemoveAll(entry => entry.State is DownloadState.Completed or DownloadState.Failed or DownloadState.Canceled);
+        _entries.RemoveAll(entry => entry.State is DownloadState.Completed or DownloadState.Failed or DownloadState.Cancelled);
 
     public void ClearAll() => _entries.Clear();
 
