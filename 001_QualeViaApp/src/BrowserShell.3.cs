@@ -406,10 +406,10 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         switch (command)
         {
             case PageCommand.OpenInNewTab when target.HasLinkUri:
-                _ = NewTabAsync(target.LinkUri, isPrivate: false, activate: true, followsCurrent: false);
+                _ = NewTabAsync(target.LinkUri, isPrivate: false, activate: true, openedFromLink: false);
                 break;
             case PageCommand.OpenInPrivateTab when target.HasLinkUri:
-                _ = NewTabAsync(target.LinkUri, isPrivate: true, activate: true, followsCurrent: false);
+                _ = NewTabAsync(target.LinkUri, isPrivate: true, activate: true, openedFromLink: false);
                 break;
             case PageCommand.CopyLink when target.HasLinkUri:
                 SafeSetClipboard(target.LinkUri);
@@ -512,7 +512,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         // Anything else opens in a new tab.
         e.Handled = true;
         // The new tab takes the opener's private mode.
-        _ = NewTabAsync(uri, tab.IsPrivate, activate: true, followsCurrent: true);
+        _ = NewTabAsync(uri, tab.IsPrivate, activate: true, openedFromLink: true);
     }
 
     /// <summary>
@@ -599,7 +599,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             // If the pop-up cannot be created, the address opens in a tab instead.
             e.Handled = true;
             // An empty address opens the home route in the replacement tab.
-            _ = NewTabAsync(uri.Length > 0 ? uri : "browser://home", parent.IsPrivate, activate: true, followsCurrent: false);
+            _ = NewTabAsync(uri.Length > 0 ? uri : "browser://home", parent.IsPrivate, activate: true, openedFromLink: false);
         }
         finally
         {
@@ -661,6 +661,13 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     /// </summary>
     public void ConfigurePopupCore(CoreWebView2 core, bool isPrivate)
     {
+        ApplyCoreSettings(core);
+        AttachPopupHandlers(core, isPrivate);
+    }
+
+    /// <summary>The engine settings tabs and pop-ups share.</summary>
+    private void ApplyCoreSettings(CoreWebView2 core)
+    {
         core.Settings.AreDefaultContextMenusEnabled = true;
         core.Settings.IsStatusBarEnabled = false;
         core.Settings.AreDevToolsEnabled = true;
@@ -672,7 +679,10 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         core.Profile.PreferredTrackingPreventionLevel = (CoreWebView2TrackingPreventionLevel)SecurityPolicy.WebViewTrackingLevel(Settings.TrackingPrevention);
         _profile = core.Profile;
         ApplyPreferredColorScheme(core);
+    }
 
+    private void AttachPopupHandlers(CoreWebView2 core, bool isPrivate)
+    {
         // Same request gate the main shell uses.
         core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
         core.WebResourceRequested += (_, args) => ApplyRequestPolicy(core, args, null);
@@ -781,7 +791,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
 
         // Both handlers capture the row, the record and the operation for the life of the
         // download.
-        operation.BytesReceivedChanged += (_, _) => UpdateDownloadProgress(row, operation);
+        operation.BytesReceivedChanged += (_, _) => { UpdateDownloadProgress(row, operation); if (!isPrivate) SaveDownloadsSoon(); };
         operation.StateChanged += (_, _) =>
         {
             // Any engine state other than Completed or Interrupted counts as InProgress.

@@ -650,7 +650,7 @@ public static partial class SmokeRunner
             // A direct install into a separate folder records its own result and error for
             // diagnosis; only the install through the shell can add a failure.
             var packageResult = ExtensionPackage.Install(editorPath,
-                Path.Combine(smokeFolder, "pkg-direct"), ref packageError);
+                Path.Combine(smokeFolder, "pkg-direct"), out packageError);
             results["extensionPackageDirect"] = packageResult != null;
             results["extensionPackageError"] = packageError;
             var packaged = packagedId != null ? shell.Extensions.FindById(packagedId) : null;

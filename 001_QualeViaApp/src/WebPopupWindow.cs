@@ -69,6 +69,7 @@ public sealed class WebPopupWindow : Window
     }
 
     public CoreWebView2? Core => _view.CoreWebView2;
+    public string Url => Core?.Source ?? string.Empty;
     public bool IsPrivate => _inPrivate;
 
     public string ProfileName => _profileName;

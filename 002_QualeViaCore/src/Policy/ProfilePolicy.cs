@@ -27,7 +27,7 @@ public static class ProfilePolicy
         {
             // Control and path-reserved characters become '-', and other whitespace becomes a
             // plain space; for example, "a/b<tab>c" gives "a-b c".
-            if (char.IsControl(ch) || ch is '<' or '>' or ':' or '"' or '/' or '\\' or '|' or '?' or '*')
+            if ((char.IsControl(ch) && !char.IsWhiteSpace(ch)) || ch is '<' or '>' or ':' or '"' or '/' or '\\' or '|' or '?' or '*')
             {
                 clean.Append('-');
             }
