@@ -129,7 +129,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Applies the engine settings pop-ups get too, the tab's mute, desktop and zoom state, and
+    /// Applies the engine settings pop-ups get too and the tab's mute and zoom state, and
     /// subscribes every tab handler once for this core.
     /// </summary>
     private void ConfigureTabCore(BrowserTab tab, WebView2 view, CoreWebView2 core)

@@ -115,7 +115,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     }
 
     /// <summary>Mirrors the store's folders into the bindable BookmarkFolders.</summary>
-    private void RebuildFolderList()
+    public void RebuildFolderList()
     {
         BookmarkFolders.Clear();
         foreach (var folder in Bookmarks.Folders) BookmarkFolders.Add(folder);

@@ -385,7 +385,6 @@ public partial class MainWindow
 
     private async void OnClearBrowsingData(object sender, RoutedEventArgs e)
     {
-        EnsureClearDataChoices();
         var kinds = ClearDataPanel.Children.OfType<CheckBox>()
             .Where(box => box.IsChecked == true && box.Tag is BrowsingDataKinds)
             .Aggregate(BrowsingDataKinds.None, (all, box) => all | (BrowsingDataKinds)box.Tag);

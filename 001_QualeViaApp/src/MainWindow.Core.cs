@@ -767,6 +767,7 @@ public partial class MainWindow
             PaperBox.SelectedIndex = (int)_shell.Settings.Reader.Paper;
             UpdateWallpaperControls();
             UpdateDefaultBrowserStatus();
+            EnsureClearDataChoices();
             UpdateExtensionsSummary();
             UpdateAccountChrome();
             AutoUpdateBox.IsChecked = _shell.Settings.AutoUpdateEnabled;

@@ -799,7 +799,7 @@ public static partial class SmokeRunner
             // 收藏 / 文件夹
             var tmpFolder = shell.Bookmarks.Folders.FirstOrDefault(item => item.Name == "冒烟测试")
                             ?? shell.CreateBookmarkFolder("冒烟测试");
-            shell.AddBookmark(tab, "平台工程实践", tmpFolder?.Id ?? string.Empty, favorite: true);
+            shell.AddBookmark(tab, "平台工程实践", tmpFolder?.Id ?? string.Empty, isFavorite: true);
             results["favoriteCount"] = shell.Bookmarks.Favorites.Count;
             results["bookmarkFolders"] = shell.Bookmarks.Folders.Count;
             if (shell.Bookmarks.Favorites.Count == 0) failures.Add("favorite bookmark was not saved");
