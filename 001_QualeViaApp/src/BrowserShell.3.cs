@@ -7,7 +7,7 @@
  * success, or after a failure decides from the error status whether to load the stored address.
  * The collections _suppressHistoryFor, _refreshAfterRestore and _pendingScroll hold per-tab
  * restore flags that the next completed navigation consumes once each. Pop-ups get the same
- * request, download and permission handling through ConfigurePopupCore, and every download is
+ * request, download and permission handling through AttachPopupHandlers, and every download is
  * named, possibly confirmed, listed in Downloads and saved unless it is private.
  */
 using System;
@@ -582,13 +582,15 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             // the engine once InitializeAsync has returned it.
             CoreWebView2 core = await popup.InitializeAsync().ConfigureAwait(true);
 
-            // The pop-up gets the same settings and request handling as the tabs.
-            ConfigurePopupCore(core, parent.IsPrivate);
+            // The pop-up gets the same settings as the tabs; the engine takes settings made before
+            // NewWindow is set, and request handling only when it is added after.
+            ApplyCoreSettings(core);
 
             // Assigning NewWindow before the deferral completes gives the requested window to this
             // core instead of one the engine would create.
             e.NewWindow = core;
             e.Handled = true;
+            AttachPopupHandlers(core, parent.IsPrivate);
 
             popup.Activate();
             // A blank target is navigated by its opener, so only a page-requested address is loaded here.
@@ -633,10 +635,11 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             nested.Show();
 
             CoreWebView2 core = await nested.InitializeAsync().ConfigureAwait(true);
-            ConfigurePopupCore(core, owner.IsPrivate);
+            ApplyCoreSettings(core);
 
             e.NewWindow = core;
             e.Handled = true;
+            AttachPopupHandlers(core, owner.IsPrivate);
 
             nested.Activate();
             if (!OAuthPolicy.IsBlankTarget(uri)) core.Navigate(uri);
@@ -684,7 +687,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     private void AttachPopupHandlers(CoreWebView2 core, bool isPrivate)
     {
         // Same request gate the main shell uses.
-        core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
+        core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
         core.WebResourceRequested += (_, args) => ApplyRequestPolicy(core, args, null);
         // Pop-up downloads have no origin tab, so the empty-tab cleanup in HandleDownloadStarting
         // never applies to them.

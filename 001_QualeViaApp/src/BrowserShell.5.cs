@@ -138,7 +138,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         core.IsMuted = tab.IsMuted;
         SetViewZoom(tab);
 
-        core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
+        core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
         core.WebResourceRequested += (_, e) => ApplyRequestPolicy(core, e, tab);
         core.NavigationStarting += (_, e) => OnNavigationStarting(tab, core, e);
         core.NavigationCompleted += (_, e) => OnNavigationCompleted(tab, core, e);

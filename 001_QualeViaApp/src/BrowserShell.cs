@@ -555,10 +555,10 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         }
         else _activePane = 0;
         // In split mode both panes are filled here, so pane 0 is a non-null fallback for the
-        // active pane.
+        // active pane. Outside it the shown tab stays, unless it was the one closed.
         var next = SplitEnabled
             ? _paneTabs[_activePane] ?? _paneTabs[0]!
-            : Tabs[Math.Clamp(index, 0, Tabs.Count - 1)];
+            : _paneTabs[0] ?? Tabs[Math.Clamp(index, 0, Tabs.Count - 1)];
         await ActivateTabAsync(next, SplitEnabled ? _activePane : 0);
     }
 
@@ -574,8 +574,8 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
 
     public async Task CloseOtherTabsAsync(BrowserTab keep)
     {
-        // The list is copied with ToList because CloseTabAsync changes Tabs. Each close activates
-        // a neighbour, so keep is activated last.
+        // The list is copied with ToList because CloseTabAsync changes Tabs. Closing the shown tab
+        // activates a neighbour, so keep is activated last.
         foreach (var tab in Tabs.Where(tab => !ReferenceEquals(tab, keep)).ToList())
             await CloseTabAsync(tab);
         await ActivateTabAsync(keep);

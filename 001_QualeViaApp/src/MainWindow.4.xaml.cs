@@ -264,6 +264,11 @@ public partial class MainWindow
         _homeDirty = true;
         SyncPanes(forceHomeBind: true);
         UpdateWallpaperControls();
+        // A cancelled image choice or a failed Bing fetch leaves the mode unchanged, so the box
+        // goes back to the mode in force.
+        _syncingSettings = true;
+        WallpaperBox.SelectedIndex = (int)_shell.Settings.WallpaperMode;
+        _syncingSettings = false;
     }
 
     private void OnBingPinChanged(object sender, RoutedEventArgs e)
@@ -284,12 +289,12 @@ public partial class MainWindow
         SyncPanes(forceHomeBind: true);
     }
 
-    /// <summary>Clearing the address removes the site; otherwise it is replaced by the edited one.</summary>
+    /// <summary>The site is replaced by the edited one; the tile's menu removes it.</summary>
     private void OnHomeEditQuickSite(object? sender, QuickSite site)
     {
         var title = TextPromptDialog.Ask(this, "编辑快捷站点", "名称", site.Title);
         if (title is null) return;
-        var url = TextPromptDialog.Ask(this, "编辑快捷站点", "网址（留空则移除）", site.Url);
+        var url = TextPromptDialog.Ask(this, "编辑快捷站点", "网址", site.Url);
         if (url is null) return;
         _shell.RemoveQuickSite(site.Url);
         if (url.Trim().Length > 0 && !_shell.AddQuickSite(title, url)) ShowToast("网址无效，已移除该快捷站点");

@@ -522,9 +522,9 @@ public partial class MainWindow
         var find = _shell.ActiveTab?.Core?.Find;
         if (find == null) { FindCount.Text = string.Empty; return; }
         var total = find.MatchCount;
-        // The count is one-based: ActiveMatchIndex 0 with 5 matches shows "1/5", and zero matches
-        // shows the no-results text.
-        FindCount.Text = total > 0 ? $"{find.ActiveMatchIndex + 1}/{total}" : "无结果";
+        // ActiveMatchIndex is already one-based: the first of 5 matches shows "1/5", and zero
+        // matches shows the no-results text.
+        FindCount.Text = total > 0 ? $"{find.ActiveMatchIndex}/{total}" : "无结果";
     }
 
     private void OnFindNext(object sender, RoutedEventArgs e) => _shell.FindNext();

@@ -218,7 +218,13 @@ public partial class MainWindow : Window
         ShowToast("页面视图不可用：" + exception.Message);
     }
 
-    private void OnThemeChromeChanged(object? sender, EventArgs e) => ThemeService.ApplyTitleBar(this);
+    /// <summary>Glyphs and pane bars hold brushes looked up at the last sync, so they are resynced.</summary>
+    private void OnThemeChromeChanged(object? sender, EventArgs e)
+    {
+        ThemeService.ApplyTitleBar(this);
+        SyncChrome();
+        UpdateSidebarChrome();
+    }
 
     /// <summary>
     /// Hooks a home page's wallpaper and quick-site requests.

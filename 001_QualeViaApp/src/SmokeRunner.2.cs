@@ -636,7 +636,9 @@ public static partial class SmokeRunner
 
             var editorPath = Path.Combine(smokeFolder, "smoke-extension.zip");
             // The using block disposes the archive, which finishes writing the zip, before any
-            // install tries to read it.
+            // install tries to read it. Create mode refuses an existing file, so a previous run's
+            // zip is deleted first.
+            File.Delete(editorPath);
             using (var editorArchive = ZipFile.Open(editorPath, ZipArchiveMode.Create))
             {
                 WriteZipEntry(editorArchive, "smoke-pack/manifest.json", """

@@ -51,9 +51,10 @@ public static class UrlPolicy
         var hostPart = text.Split('/', '?', '#')[0];
         var host = hostPart.Contains(':') && !hostPart.StartsWith('[') ? hostPart[..hostPart.LastIndexOf(':')] : hostPart;
         var looksLikeHost = host.Equals("localhost", StringComparison.OrdinalIgnoreCase)
-            || System.Net.IPAddress.TryParse(host, out _)
+            || (host.Count(letter => letter == '.') == 3 && System.Net.IPAddress.TryParse(host, out _))
             || (host.Contains('.') && !host.StartsWith('.') && !host.EndsWith('.')
-                && host.All(letter => char.IsLetterOrDigit(letter) || letter is '.' or '-'));
+                && host.All(letter => char.IsLetterOrDigit(letter) || letter is '.' or '-')
+                && host[(host.LastIndexOf('.') + 1)..].Any(char.IsLetter));
         if (!looksLikeHost || !Uri.TryCreate("https://" + text, UriKind.Absolute, out var uri))
         {
             return string.Empty;

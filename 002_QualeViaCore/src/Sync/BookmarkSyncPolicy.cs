@@ -73,9 +73,11 @@ public static class BookmarkSyncPolicy
             return false;
         }
         var before = JsonSerializer.Serialize(BuildPayload(store));
+        // A remote folder merged into a same-named local one keeps the local id; its bookmarks follow it.
+        var folderIds = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var folder in Objects(root["folders"]))
         {
-            store.ImportFolder(new BookmarkFolder
+            var remote = new BookmarkFolder
             {
                 Id = Text(folder, "id") is { Length: > 0 } id ? id : Guid.NewGuid().ToString("N"),
                 Name = Text(folder, "name"),
@@ -84,9 +86,12 @@ public static class BookmarkSyncPolicy
                 SortOrder = (int)Number(folder, "sortOrder"),
                 CreatedAtMs = BookmarkStore.NormalizeTimestamp(Number(folder, "createdAt"), 0),
                 UpdatedAtMs = BookmarkStore.NormalizeTimestamp(Number(folder, "updatedAt"), 0),
-            });
+            };
+            folderIds[remote.Id] = store.ImportFolder(remote).Id;
         }
-        foreach (var item in Objects(root["items"]))
+        // Items come newest first and each new one is put at the front, so they are imported in
+        // reverse to keep that order.
+        foreach (var item in Objects(root["items"]).Reverse())
         {
             var favorite = Bool(item, "isPinnedToStartPage");
             var sortOrder = Math.Max(0, (int)Number(item, "sortOrder"));
@@ -96,7 +101,7 @@ public static class BookmarkSyncPolicy
                 Url = Text(item, "url"),
                 Title = Text(item, "title"),
                 ShortTitle = Text(item, "shortTitle"),
-                FolderId = Text(item, "folderId"),
+                FolderId = folderIds.TryGetValue(Text(item, "folderId"), out var folderId) ? folderId : Text(item, "folderId"),
                 IsRead = Bool(item, "isRead"),
                 Tags = item["tags"] is JsonArray tags ? tags.OfType<JsonValue>().Select(tag => tag.ToString()).ToList() : new List<string>(),
                 IconName = Text(item, "iconName"),
