@@ -277,13 +277,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         if (UrlPolicy.IsHomeUrl(url)) { ShowHome(tab); return; }
         tab.Url = url;
         tab.Zoom = Settings.ZoomFor(url);
-        try { await EnsureViewAsync(tab); }
-        catch (Exception ex)
-        {
-            Toast?.Invoke(this, "无法创建页面视图：" + ex.Message);
-            RuntimeFailure?.Invoke(this, ex);
-            return;
-        }
+        if (!await TryEnsureViewAsync(tab)) return;
         SetViewZoom(tab);
         NavigateCoreIfNeeded(tab);
         UpdateVisibility();
@@ -291,6 +285,18 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         PaneLayoutChanged?.Invoke(this, EventArgs.Empty);
         RaiseActivePageChanged();
         SaveSessionSoon();
+    }
+
+    /// <summary>Creates the tab's view; a failure is shown and reported, and gives false.</summary>
+    private async Task<bool> TryEnsureViewAsync(BrowserTab tab)
+    {
+        try { await EnsureViewAsync(tab); return true; }
+        catch (Exception ex)
+        {
+            Toast?.Invoke(this, "无法创建页面视图：" + ex.Message);
+            RuntimeFailure?.Invoke(this, ex);
+            return false;
+        }
     }
 
     private void RaiseActivePageChanged()

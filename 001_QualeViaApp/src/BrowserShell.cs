@@ -366,13 +366,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             // If the view cannot be created, the method reports and returns before visibility,
             // residency and notifications are updated. The pane and _activeTab have already
             // changed by then.
-            try { await EnsureViewAsync(tab); }
-            catch (Exception ex)
-            {
-                Toast?.Invoke(this, "无法创建页面视图：" + ex.Message);
-                RuntimeFailure?.Invoke(this, ex);
-                return;
-            }
+            if (!await TryEnsureViewAsync(tab)) return;
             NavigateCoreIfNeeded(tab);
             tab.IsStale = decision.ShowsStaleBadge;
             if (decision.RestoresFromSnapshot)

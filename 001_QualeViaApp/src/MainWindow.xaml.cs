@@ -255,18 +255,9 @@ public partial class MainWindow : Window
             .Where(grant => UrlPolicy.RawHost(grant.Origin) == origin)
             .Select(grant =>
             {
-                // Kinds not listed here get the generic label, so a new permission kind still
-                // appears rather than being dropped.
-                var name = grant.Kind switch
-                {
-                    SitePermissionKind.Camera => "摄像头",
-                    SitePermissionKind.Microphone => "麦克风",
-                    SitePermissionKind.Location => "位置",
-                    SitePermissionKind.Notifications => "通知",
-                    SitePermissionKind.Clipboard => "剪贴板",
-                    _ => "权限"
-                };
-                return name + (grant.Allowed ? "：允许" : "：阻止");
+                // Kinds without a label of their own get the generic one, so a new permission
+                // kind still appears rather than being dropped.
+                return PermissionDialog.KindLabel(grant.Kind) + (grant.Allowed ? "：允许" : "：阻止");
             })
             .ToList();
 

@@ -24,7 +24,7 @@ public partial class PermissionDialog : Window
 
     public bool Remember => RememberBox.Visibility == Visibility.Visible && RememberBox.IsChecked == true;
 
-    private static string KindLabel(SitePermissionKind kind) => kind switch
+    internal static string KindLabel(SitePermissionKind kind) => kind switch
     {
         SitePermissionKind.Camera => "摄像头",
         SitePermissionKind.Microphone => "麦克风",
