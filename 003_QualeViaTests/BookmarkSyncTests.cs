@@ -1,4 +1,4 @@
-/* Bookmark sync payload: wire names, round trip into another store, newest-wins merge and bad input. */
+/* Bookmark sync payload: wire names, round trip into another store, newest-wins merge, local deletions and bad input. */
 using System.Text.Json;
 using QualeVia.Core.Storage;
 using QualeVia.Core.Sync;
@@ -80,6 +80,23 @@ public sealed class BookmarkSyncTests : IDisposable
         var added = store.Find("https://new.com")!;
         Assert.Equal((T, docs.Id), (added.AddedAtMs, added.FolderId));
         Assert.Equal(["Docs", "Remote"], store.Folders.Select(folder => folder.Name));
+    }
+
+    [Fact]
+    public void A_local_deletion_holds_against_the_servers_older_copy()
+    {
+        var store = NewStore();
+        var folder = store.CreateFolder("Docs")!;
+        store.Add("https://a.com", "A", folder.Id);
+        store.Add("https://b.com", "B");
+        var server = Payload(store);
+        store.Remove("https://b.com");
+        store.DeleteFolder(folder.Id);
+
+        Assert.False(BookmarkSyncPolicy.Apply(store, server));
+        Assert.Equal(["https://a.com"], store.Entries.Select(entry => entry.Url));
+        Assert.Equal("", store.Entries.Single().FolderId);
+        Assert.Empty(store.Folders);
     }
 
     [Fact]

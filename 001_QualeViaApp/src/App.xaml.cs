@@ -2,8 +2,8 @@
  * The program's start. Main reads the command line: "--smoke" runs the self-check, "--private"
  * (or "-inprivate") opens the launch targets in private tabs, and every other argument becomes a
  * launch target through InternalRoutePolicy.FromArgument. Outside smoke mode one instance runs per
- * user: a second launch forwards its targets to the first and exits, and the first hands them to
- * the window on the UI thread.
+ * user: a second launch forwards its targets (and its private switch) to the first and exits, and
+ * the first hands them to the window on the UI thread.
  */
 using System.Windows;
 using Microsoft.Win32;
@@ -27,7 +27,8 @@ public partial class App : Application
             .OfType<string>()
             .ToList();
         using var guard = new SingleInstanceGuard();
-        if (!smoke && !guard.TryAcquire() && SingleInstanceGuard.Forward(string.Join("\n", targets)))
+        // A private launch sends "--private" as its first line, so the running window opens the targets private.
+        if (!smoke && !guard.TryAcquire() && SingleInstanceGuard.Forward(string.Join("\n", isPrivate ? targets.Prepend("--private") : targets)))
         {
             return 0;
         }

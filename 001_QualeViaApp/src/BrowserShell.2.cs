@@ -189,6 +189,8 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         var distinct = _profiles.Values.Distinct().ToList();
         foreach (var profile in distinct)
         {
+            // A private profile only takes extensions allowed in private (ApplyStoredExtensionsAsync).
+            if (profile.IsInPrivateModeEnabled && !record.AllowInPrivate) continue;
             try
             {
                 await AddToProfileAsync(record, profile);
@@ -222,6 +224,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         // 对每个 profile 执行「卸载已有 → 重新添加」；失败不会破坏其它 profile。
         foreach (var profile in _profiles.Values.Distinct().ToList())
         {
+            if (profile.IsInPrivateModeEnabled && !record.AllowInPrivate) continue;
             try
             {
                 var installed = await profile.GetBrowserExtensionsAsync().ConfigureAwait(true);
@@ -398,6 +401,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         record.UpdatedAtMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         foreach (var profile in _profiles.Values.Distinct().ToList())
         {
+            if (profile.IsInPrivateModeEnabled && !record.AllowInPrivate) continue;
             try
             {
                 var installed = await profile.GetBrowserExtensionsAsync().ConfigureAwait(true);
@@ -418,6 +422,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         if (record is null) return;
         foreach (var profile in _profiles.Values.Distinct().ToList())
         {
+            if (profile.IsInPrivateModeEnabled && !record.AllowInPrivate) continue;
             try
             {
                 var installed = await profile.GetBrowserExtensionsAsync().ConfigureAwait(true);

@@ -168,6 +168,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             // soon as its page finishes.
             History.Record(tab.Url, tab.Title);
             History.Save();
+            LibraryChanged?.Invoke(this, EventArgs.Empty);
         }
 
         // Remove both tests and clears the flag. The reload this triggers completes without the
@@ -308,7 +309,8 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Reads the page's own favicon from WebView2 and stores it in the favicon cache.
+    /// Reads the page's own favicon from WebView2 and stores it in the favicon cache, on disk only
+    /// for a tab that is not private.
     /// </summary>
     private async Task OnFaviconChangedAsync(BrowserTab tab, CoreWebView2 core)
     {
@@ -325,7 +327,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             // await using disposes the icon stream after SaveAsync has read it, and also when
             // SaveAsync throws.
             await using Stream stream = icon;
-            ImageSource? bitmap = await FaviconCache.SaveAsync(source, icon);
+            ImageSource? bitmap = await FaviconCache.SaveAsync(source, icon, persist: !tab.IsPrivate);
 
             // The icon for a page the user navigated away from must not
             // stamp over the one they are now on.

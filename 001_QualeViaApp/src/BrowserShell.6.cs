@@ -60,6 +60,13 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         LibraryChanged?.Invoke(this, EventArgs.Empty);
     }
 
+    public void RemoveHistory(string url)
+    {
+        History.Remove(url);
+        History.Save();
+        LibraryChanged?.Invoke(this, EventArgs.Empty);
+    }
+
     public void UpdateBookmark(string url, string title, string folderId, bool isFavorite)
     {
         Bookmarks.Update(url, title, folderId);
@@ -112,6 +119,13 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         Bookmarks.Save();
         RebuildFolderList();
         LibraryChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>After a sync changed the store: every tab's star, the folder list and the library views.</summary>
+    public void RefreshBookmarkViews()
+    {
+        foreach (var tab in Tabs) tab.IsBookmarked = !tab.IsHome && Bookmarks.Contains(tab.Url);
+        AfterFolderChange();
     }
 
     /// <summary>Mirrors the store's folders into the bindable BookmarkFolders.</summary>

@@ -80,12 +80,14 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     /// <summary>
     /// Per-tab flags keyed by BrowserTab.Id. InitializeAsync and ActivateTabAsync add ids to
     /// _pendingScroll, and ActivateTabAsync adds to _suppressHistoryFor and _refreshAfterRestore.
+    /// NewTabAsync adds to _newTabs, whose first activation is a first load, not a restore.
     /// </summary>
     private readonly Dictionary<Guid, string> _httpsFallbacks = [];
     private readonly HashSet<Guid> _suppressHistoryFor = [];
     private readonly HashSet<Guid> _refreshAfterRestore = [];
     private readonly HashSet<Guid> _httpsRetried = [];
     private readonly HashSet<Guid> _pendingScroll = [];
+    private readonly HashSet<Guid> _newTabs = [];
     /// <summary>
     /// Profile names are matched ignoring case, so "Work" and "work" share one entry.
     /// </summary>
@@ -318,6 +320,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     {
         var tab = AddTab(url, isPrivate: isPrivate);
         tab.OpenedFromLink = openedFromLink;
+        if (!tab.IsHome) _newTabs.Add(tab.Id);
         if (activate) await ActivateTabAsync(tab);
         return tab;
     }
@@ -357,10 +360,10 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         if (!tab.IsHome)
         {
             // The restore decision is taken before EnsureViewAsync, so it reflects whether a live
-            // view existed. A hibernated tab, or one without a core view, counts as a cold
-            // restore.
+            // view existed. A hibernated tab, or one without a core view that NewTabAsync did not
+            // just open, counts as a cold restore.
             var hadView = tab.View?.CoreWebView2 != null;
-            var coldRestore = tab.IsHibernated || !hadView;
+            var coldRestore = tab.IsHibernated || (!_newTabs.Remove(tab.Id) && !hadView);
             var decision = TabRestorePolicy.Evaluate(hadView, coldRestore || tab.ScrollY > 0,
                 HibernatedAgeSeconds(tab), false);
             // If the view cannot be created, the method reports and returns before visibility,

@@ -43,9 +43,10 @@ public static class FaviconCache
 
     /// <summary>
     /// Stores the PNG for the address's host and returns it decoded; null for an address without a
-    /// host or an empty stream. An undecodable image throws before anything is written.
+    /// host or an empty stream. An undecodable image throws before anything is written, and
+    /// without persist (a private tab's icon) it is kept in memory only.
     /// </summary>
-    public static async Task<ImageSource?> SaveAsync(string url, Stream png)
+    public static async Task<ImageSource?> SaveAsync(string url, Stream png, bool persist = true)
     {
         var host = UrlPolicy.RawHost(url);
         if (host.Length == 0) return null;
@@ -54,7 +55,7 @@ public static class FaviconCache
         var bytes = buffer.ToArray();
         if (bytes.Length == 0) return null;
         var image = Decode(bytes);
-        await File.WriteAllBytesAsync(PathFor(host), bytes);
+        if (persist) await File.WriteAllBytesAsync(PathFor(host), bytes);
         Memory[host] = image;
         return image;
     }

@@ -125,8 +125,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            _shell.History.Remove(row.Url);
-            _shell.History.Save();
+            _shell.RemoveHistory(row.Url);
         }
 
         _homeDirty = true;

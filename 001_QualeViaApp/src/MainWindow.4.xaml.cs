@@ -97,12 +97,12 @@ public partial class MainWindow
         AccountMessage.Text = "正在同步书签…";
         var bookmarks = _shell.Bookmarks;
         var (remote, pullError) = await _account.PullBookmarksAsync();
-        if (remote is not null && remote.PayloadJson.Length > 0) BookmarkSyncPolicy.Apply(bookmarks, remote.PayloadJson);
+        var changed = remote is not null && remote.PayloadJson.Length > 0 && BookmarkSyncPolicy.Apply(bookmarks, remote.PayloadJson);
         var (ok, version, conflict, error) = await _account.PushBookmarksAsync(
             BookmarkSyncPolicy.BuildPayload(bookmarks), remote?.Version ?? bookmarks.SyncedVersion);
         if (conflict is not null)
         {
-            if (conflict.PayloadJson.Length > 0) BookmarkSyncPolicy.Apply(bookmarks, conflict.PayloadJson);
+            if (conflict.PayloadJson.Length > 0) changed |= BookmarkSyncPolicy.Apply(bookmarks, conflict.PayloadJson);
             (ok, version, _, error) = await _account.PushBookmarksAsync(BookmarkSyncPolicy.BuildPayload(bookmarks), conflict.Version);
         }
         if (ok)
@@ -111,10 +111,7 @@ public partial class MainWindow
             bookmarks.MarkSynced();
         }
         bookmarks.Save();
-        _shell.RebuildFolderList();
-        RebuildFolderFilter();
-        _homeDirty = true;
-        SyncPanes(forceHomeBind: true);
+        if (changed) _shell.RefreshBookmarkViews();
         AccountMessage.Text = ok ? "书签已同步" : error ?? pullError ?? "书签同步失败";
     }
 

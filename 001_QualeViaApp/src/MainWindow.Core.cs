@@ -301,8 +301,7 @@ public partial class MainWindow
                 // once and the list is rebuilt for the same text.
                 if (SelectedSuggestion is { Kind: SuggestionKind.History } removal)
                 {
-                    _shell.History.Remove(removal.Url);
-                    _shell.History.Save();
+                    _shell.RemoveHistory(removal.Url);
                     ShowSuggestions(AddressBox.Text);
                     ShowToast("已从记录中移除");
                     e.Handled = true;

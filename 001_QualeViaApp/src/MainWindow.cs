@@ -443,14 +443,16 @@ public partial class MainWindow : Window
         // pinned.
         Topmost = true; Topmost = false;
         // The payload has one target per line; a null payload counts as empty, and blank lines are
-        // dropped.
-        foreach (var line in (payload ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        // dropped. A "--private" line from a private launch opens the targets in private tabs.
+        var lines = (payload ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var isPrivate = lines.Contains("--private");
+        foreach (var line in lines.Where(line => line != "--private"))
         {
             if (InternalRoutePolicy.LooksInternal(line)) { _shell.TryHandleInternalRoute(line); continue; }
             var url = InternalRoutePolicy.FromArgument(line);
             // Lines for which FromArgument returns null are skipped. The tab opens
             // fire-and-forget, so the next line does not wait for it.
-            if (url is not null) _ = _shell.NewTabAsync(url, activate: true);
+            if (url is not null) _ = _shell.NewTabAsync(url, isPrivate, activate: true);
         }
     }
 

@@ -1,8 +1,9 @@
 /*
  * Reads hosts out of addresses and turns typed address-bar text into an address. RawHost keeps the
  * host as the URI gives it (lower case, "www." kept) and DisplayHost drops the "www." prefix for
- * display. NormalizeUrlInput accepts full http(s)/file addresses and host-like text, and returns ""
- * for anything that reads as a search.
+ * display. NormalizeUrlInput accepts full http(s)/file addresses and host-like text, giving it
+ * https unless SecurityPolicy keeps its host on HTTP, and returns "" for anything that reads as a
+ * search.
  */
 namespace QualeVia.Core.Policy;
 
@@ -28,8 +29,8 @@ public static class UrlPolicy
     }
 
     /// <summary>
-    /// "example.com/a" gives "https://example.com/a"; http, https and file addresses are kept;
-    /// blank text and text that reads as a search give "".
+    /// "example.com/a" gives "https://example.com/a" and "localhost:3000" "http://localhost:3000";
+    /// http, https and file addresses are kept; blank text and text that reads as a search give "".
     /// </summary>
     public static string NormalizeUrlInput(string input)
     {
@@ -55,7 +56,9 @@ public static class UrlPolicy
             || (host.Contains('.') && !host.StartsWith('.') && !host.EndsWith('.')
                 && host.All(letter => char.IsLetterOrDigit(letter) || letter is '.' or '-')
                 && host[(host.LastIndexOf('.') + 1)..].Any(char.IsLetter));
-        if (!looksLikeHost || !Uri.TryCreate("https://" + text, UriKind.Absolute, out var uri))
+        // A host that SecurityPolicy keeps on HTTP (loopback, private IPv4, an explicit port) opens with http.
+        var scheme = SecurityPolicy.UpgradeToHttps("http://" + text) is null ? "http://" : "https://";
+        if (!looksLikeHost || !Uri.TryCreate(scheme + text, UriKind.Absolute, out var uri))
         {
             return string.Empty;
         }

@@ -2,7 +2,8 @@
  * Maps the bookmark store to the bookmarks sync payload and back. The wire document is
  * {version:3, folders, items, tombstones}: items carry createdAt/updatedAt in milliseconds, the
  * favorite flag as isPinnedToStartPage and its rank as sortOrder. Apply merges a remote document
- * through the store's own import methods, folders first so bookmarks find them, then tombstones.
+ * through the store's own import methods, folders first so bookmarks find them, then the store's
+ * own tombstones, so a local deletion holds against a copy no newer, then the remote tombstones.
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -73,6 +74,7 @@ public static class BookmarkSyncPolicy
             return false;
         }
         var before = JsonSerializer.Serialize(BuildPayload(store));
+        var localTombstones = store.Tombstones.ToList();
         // A remote folder merged into a same-named local one keeps the local id; its bookmarks follow it.
         var folderIds = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var folder in Objects(root["folders"]))
@@ -113,6 +115,10 @@ public static class BookmarkSyncPolicy
                 AddedAtMs = BookmarkStore.NormalizeTimestamp(Number(item, "createdAt"), 0),
                 UpdatedAtMs = BookmarkStore.NormalizeTimestamp(Number(item, "updatedAt"), 0),
             });
+        }
+        foreach (var tombstone in localTombstones)
+        {
+            store.ApplyTombstone(tombstone);
         }
         foreach (var tombstone in Objects(root["tombstones"]))
         {
