@@ -85,7 +85,8 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         // Only navigations that actually proceed reach here, so cancelled home and upgrade
         // attempts never change the loading state or reset the tab.
         tab.IsLoading = true;
-        tab.IsCrashed = false;
+        // A crashed tab's view was hidden; a navigation that proceeds shows it again.
+        if (tab.IsCrashed) { tab.IsCrashed = false; UpdateVisibility(); }
         tab.BeginBlockedPage();
         tab.CleanupCount = 0;
         // These notifications are raised whichever tab started loading, not only the active one,
@@ -699,13 +700,14 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Only marks the tab and tells the user. The view is rebuilt later, when ReloadTabForCrash is
-    /// called.
+    /// Marks the tab, hides its view so the crash overlay shows, and tells the user. The view is
+    /// rebuilt later, when ReloadTabForCrash is called.
     /// </summary>
     private void OnProcessFailed(BrowserTab tab, CoreWebView2ProcessFailedEventArgs e)
     {
         tab.IsCrashed = true;
         tab.IsLoading = false;
+        UpdateVisibility();
 
         Toast?.Invoke(this, "页面进程已结束，按刷新重新加载");
     }
@@ -832,9 +834,11 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         };
 
         // A link that opened a fresh tab but turned out to be a download leaves behind an
-        // empty, untitled home tab. Closing it from the event loop sidesteps removing a tab
-        // that is in the middle of handling its own navigation.
-        if (origin is not null && origin.OpenedFromLink && !origin.IsPinned && origin.IsHome
+        // empty, untitled tab that holds the link's address and has shown no page: its engine
+        // has committed nothing past about:blank. Closing it from the event loop sidesteps
+        // removing a tab that is in the middle of handling its own navigation.
+        if (origin is not null && origin.OpenedFromLink && !origin.IsPinned
+            && origin.Core?.Source is null or "" or "about:blank"
             && string.IsNullOrWhiteSpace(origin.Title))
         {
             BrowserTab transient = origin;

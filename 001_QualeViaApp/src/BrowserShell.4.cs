@@ -154,11 +154,11 @@ namespace QualeVia.App
 
         private void UpdateVisibility()
         {
-            // A view is Visible only for a non-home tab shown in pane 0, or in pane 1 while split
-            // view is on; every other view is Hidden.
+            // A view is Visible only for a non-home, uncrashed tab shown in pane 0, or in pane 1
+            // while split view is on; every other view is Hidden, so the crash overlay shows.
             foreach (BrowserTab tab in Tabs)
                 if (tab.View != null)
-                    tab.View.Visibility = !tab.IsHome && (tab == _paneTabs[0] || (SplitEnabled && tab == _paneTabs[1])) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+                    tab.View.Visibility = !tab.IsHome && !tab.IsCrashed && (tab == _paneTabs[0] || (SplitEnabled && tab == _paneTabs[1])) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
         }
 
         /// <summary>

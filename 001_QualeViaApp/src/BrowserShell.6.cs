@@ -210,6 +210,15 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         SaveSettings();
     }
 
+    /// <summary>Every runtime profile in use takes the new autofill and password-saving state at once.</summary>
+    public void SetAutofill(bool enabled)
+    {
+        Settings.AutofillEnabled = enabled;
+        foreach (var profile in KnownProfiles())
+            profile.IsGeneralAutofillEnabled = profile.IsPasswordAutosaveEnabled = enabled;
+        SaveSettings();
+    }
+
     public void SetMemorySaver(bool enabled)
     {
         Settings.TabHibernationEnabled = enabled;
@@ -439,8 +448,10 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         catch (Exception) { Toast?.Invoke(this, "无法打开文件夹"); }
     }
 
+    /// <summary>A download still running or paused is cancelled first, so it does not go on unseen.</summary>
     public void RemoveDownload(DownloadRow row)
     {
+        if (row.Record.State is DownloadState.Downloading or DownloadState.Paused) row.Operation?.Cancel();
         Downloads.Remove(row);
         DownloadsStore.Remove(row.Record.Id);
         RaiseDownloadCounts();

@@ -323,8 +323,10 @@ public partial class MainWindow
     private void OnDoNotTrackChanged(object sender, RoutedEventArgs e) =>
         ApplySettingsBox(DoNotTrackBox, (settings, value) => settings.SendDoNotTrack = value);
 
-    private void OnAutofillChanged(object sender, RoutedEventArgs e) =>
-        ApplySettingsBox(AutofillBox, (settings, value) => settings.AutofillEnabled = value);
+    private void OnAutofillChanged(object sender, RoutedEventArgs e)
+    {
+        if (!_syncingSettings) _shell.SetAutofill(AutofillBox.IsChecked == true);
+    }
 
     private void OnClearOnExitChanged(object sender, RoutedEventArgs e) =>
         ApplySettingsBox(ClearOnExitBox, (settings, value) => settings.ClearOnExit = value);
@@ -395,8 +397,8 @@ public partial class MainWindow
             ShowToast("请先勾选要清除的内容");
             return;
         }
+        // The shell reports its own result: nothing to clear, failure, partial or the count.
         await _shell.ClearBrowsingDataAsync(kinds);
-        ShowToast("已清除所选浏览数据");
         PopulateSettings();
     }
 

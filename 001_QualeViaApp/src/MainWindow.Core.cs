@@ -564,6 +564,9 @@ public partial class MainWindow
         OpenFlyout(SitePopup);
     }
 
+    /// <summary>OpenFlyout opens the popup later, so its fields are filled once it has opened.</summary>
+    private void OnSitePopupOpened(object? sender, EventArgs e) => UpdateShield();
+
     private void OnDownloadsClick(object sender, RoutedEventArgs e)
     {
         UpdateDownloadBadge();

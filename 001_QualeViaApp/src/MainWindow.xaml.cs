@@ -234,7 +234,7 @@ public partial class MainWindow : Window
         ShieldButton.ToolTip = $"本次会话已阻止 {_shell.TotalBlocked} 项请求";
 
         // The site popup fields are refreshed only while it is open. Its contents are filled from
-        // this method, so a closed popup keeps its old values until the next sync while open.
+        // this method, which the popup's Opened event calls, so it never opens with old values.
         if (SitePopup.IsOpen && tab is not null)
         {
             SiteHostText.Text = UrlPolicy.DisplayHost(tab.Url);

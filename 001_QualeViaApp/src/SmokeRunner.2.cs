@@ -169,6 +169,8 @@ public static partial class SmokeRunner
                 var fresh = new AccountService($"http://127.0.0.1:{authPort}");
                 results["accountTokenPersisted"] = fresh.IsLoggedIn;
                 if (!fresh.IsLoggedIn) failures.Add("DPAPI account token did not survive a reload");
+                // Signing out clears the stored token, so the fixture account is not left behind.
+                await account.LogoutAsync();
             }
             finally
             {
@@ -313,6 +315,10 @@ public static partial class SmokeRunner
             else failures.Add("profile creation failed");
 
             results["profileRestored"] = shell.SetActiveProfile("默认");
+            // The step ends by removing the profile, so the next run on this data folder can
+            // create it again.
+            results["profileRemoved"] = await shell.RemoveProfileAsync("工作");
+            if (results["profileRemoved"] is not true) failures.Add("profile removal failed");
             await Task.Delay(300);
 
             // Navigation goes through the shell so the blocking rules apply. The fixture must
@@ -507,6 +513,7 @@ public static partial class SmokeRunner
                             failures.Add("extension push payload was not accepted or lost records");
                     }
                 }
+                await account.LogoutAsync();
             }
             finally
             {
@@ -550,6 +557,7 @@ public static partial class SmokeRunner
                                                                        || results["extensionSyncWorkerRetry"] is not true)
                         failures.Add("local Worker integration check failed: " +
                                      (workerPullMessage ?? registerMessage ?? string.Empty));
+                    await account.LogoutAsync();
                 }
                 else
                 {
