@@ -401,7 +401,6 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         record.UpdatedAtMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         foreach (var profile in _profiles.Values.Distinct().ToList())
         {
-            if (profile.IsInPrivateModeEnabled && !record.AllowInPrivate) continue;
             try
             {
                 var installed = await profile.GetBrowserExtensionsAsync().ConfigureAwait(true);
@@ -422,7 +421,6 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         if (record is null) return;
         foreach (var profile in _profiles.Values.Distinct().ToList())
         {
-            if (profile.IsInPrivateModeEnabled && !record.AllowInPrivate) continue;
             try
             {
                 var installed = await profile.GetBrowserExtensionsAsync().ConfigureAwait(true);
