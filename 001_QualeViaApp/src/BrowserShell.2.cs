@@ -439,12 +439,13 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         // that cleanup succeeded.
         Extensions.Remove(id, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         Extensions.Save();
-        if (record.Source == ExtensionSourceKind.Packaged)
+        if (record.Source is ExtensionSourceKind.Packaged or ExtensionSourceKind.UserScript)
         {
-            // Only packaged extensions own their folder. The trailing separator makes a sibling
-            // such as a folder whose name only starts with the packages folder name fail the
-            // check, so only folders inside it are deleted.
-            if (record.DirectoryPath.StartsWith(Path.GetFullPath(AppPaths.ExtensionPackagesFolder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            // Only packaged extensions and user-script wrappers own their folder. The trailing
+            // separator makes a sibling such as a folder whose name only starts with the owning
+            // folder's name fail the check, so only folders inside it are deleted.
+            var owner = record.Source == ExtensionSourceKind.Packaged ? AppPaths.ExtensionPackagesFolder : AppPaths.BrowserExtensionsFolder;
+            if (record.DirectoryPath.StartsWith(Path.GetFullPath(owner) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 try { Directory.Delete(record.DirectoryPath, recursive: true); }
                 catch { }

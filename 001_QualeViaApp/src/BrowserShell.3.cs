@@ -4,7 +4,8 @@
  * pop-up permission requests. Navigation shares the most state. OnNavigationStarting swaps an
  * address for the https form that SecurityPolicy.UpgradeToHttps returns, and records the original
  * in _httpsFallbacks and the tab id in _httpsRetried. OnNavigationCompleted clears both after a
- * success, or after a failure decides from the error status whether to load the stored address.
+ * success or a stop, or after a failure decides from the error status whether to load the stored
+ * address.
  * The collections _suppressHistoryFor, _refreshAfterRestore and _pendingScroll hold per-tab
  * restore flags that the next completed navigation consumes once each. Pop-ups get the same
  * request, download and permission handling through AttachPopupHandlers, and every download is
@@ -76,6 +77,9 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
                 // OnNavigationCompleted reads it and removes it.
                 _httpsFallbacks[tab.Id] = e.Uri;
                 _httpsRetried.Add(tab.Id);
+                // The cancelled start still completes, as OperationCanceled; its id tells that
+                // completion apart from a stop of the https attempt.
+                _httpsUpgradeStarts[tab.Id] = e.NavigationId;
 
                 core.Navigate(secure);
                 return;
@@ -113,9 +117,17 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
 
             switch (e.WebErrorStatus)
             {
-                // An aborted or cancelled navigation gets no retry and no fallback.
+                // An aborted or cancelled navigation gets no retry and no fallback. Unless it is
+                // the http start cancelled for an upgrade, it also drops both https markers, so
+                // the next navigation is upgraded afresh and a later failure finds no stale
+                // fallback.
                 case CoreWebView2WebErrorStatus.ConnectionAborted:
                 case CoreWebView2WebErrorStatus.OperationCanceled:
+                    if (!(_httpsUpgradeStarts.TryGetValue(tab.Id, out ulong upgradeStart) && upgradeStart == e.NavigationId))
+                    {
+                        _httpsFallbacks.Remove(tab.Id);
+                        _httpsRetried.Remove(tab.Id);
+                    }
                     return;
             }
 
@@ -130,10 +142,9 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
                 if (!SecurityPolicy.AllowsCleartextFallback(ClassifySecureConnectionFault(e.WebErrorStatus)))
                 {
                     // This fault must not be answered with a plain HTTP load; the http target
-                    // is not navigated.
-                    _httpsRetried.Add(tab.Id);
-                    // The tab id stays in _httpsRetried, so later navigations in this tab are not
-                    // upgraded until a successful load removes it.
+                    // is not navigated. The tab id leaves _httpsRetried, so a reload or the same
+                    // address entered again is upgraded and refused again, not loaded over HTTP.
+                    _httpsRetried.Remove(tab.Id);
                     tab.IsReader = false;
                     Toast?.Invoke(this, "安全连接证书无效，已阻止改用 HTTP 打开");
                     return;
@@ -760,8 +771,9 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         };
 
         // Confirmed here, while the download is still held at this event: a download the answer
-        // refuses is cancelled before anything is written. Private downloads are not asked about.
-        if (!isPrivate && DownloadPolicy.IsPotentiallyDangerous(record.FileName)
+        // refuses is cancelled before anything is written. Private downloads are asked about too,
+        // since they are written to the same folder.
+        if (DownloadPolicy.IsPotentiallyDangerous(record.FileName)
             && ConfirmDangerousDownload is { } confirm
             && !confirm(record))
         {

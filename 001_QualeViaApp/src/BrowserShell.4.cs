@@ -196,6 +196,8 @@ namespace QualeVia.App
                     if (tab == null || tab.View == null || protectedIds.Contains(id)) continue;
                     // Scroll is read before disposal because the script needs the live core.
                     await CaptureScrollAsync(tab).ConfigureAwait(true);
+                    // A tab put into a pane while the capture was awaited is showing now.
+                    if (_paneTabs.Contains(tab)) continue;
                     DisposeView(tab);
                     tab.IsHibernated = true;
                     tab.HibernatedAtUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();

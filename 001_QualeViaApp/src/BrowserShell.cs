@@ -86,6 +86,8 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     private readonly HashSet<Guid> _suppressHistoryFor = [];
     private readonly HashSet<Guid> _refreshAfterRestore = [];
     private readonly HashSet<Guid> _httpsRetried = [];
+    /// <summary>The NavigationId of each tab's last http start cancelled for an https upgrade.</summary>
+    private readonly Dictionary<Guid, ulong> _httpsUpgradeStarts = [];
     private readonly HashSet<Guid> _pendingScroll = [];
     private readonly HashSet<Guid> _newTabs = [];
     /// <summary>
