@@ -113,5 +113,8 @@ public sealed class ExtensionInstallTests : IDisposable
 
         var bare = UserScriptParser.Install("alert(1);", "备用脚本", _target, out _)!.Manifest;
         Assert.Equal(("备用脚本", "1.0.0", "<all_urls>"), (bare.Name, bare.Version, bare.ContentScripts.Single().Matches.Single()));
+
+        var tabbed = UserScriptParser.Parse("// ==UserScript==\n// @name\tTabbed\n// @version\t3.0\n// ==/UserScript==");
+        Assert.Equal(("Tabbed", "3.0"), (tabbed.Name, tabbed.Version));
     }
 }

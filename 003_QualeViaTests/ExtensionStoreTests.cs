@@ -98,5 +98,10 @@ public sealed class ExtensionStoreTests : IDisposable
         var reinstalled = store.AddOrReplace(new InstalledExtension { Id = "a", Name = "Ad", InstalledAtMs = 99 });
         Assert.Equal(5, reinstalled.InstalledAtMs);
         Assert.Same(reinstalled, store.Entries[0]);
+
+        for (var index = store.Entries.Count; index < 32; index++) store.AddOrReplace(new InstalledExtension { Id = "e" + index });
+        store.ReplacePending([new InstalledExtension { Id = "late", Fingerprint = "late-fp", Enabled = false }]);
+        Assert.Null(store.AddOrReplace(new InstalledExtension { Id = "late", Fingerprint = "late-fp" }));
+        Assert.Equal((32, "late"), (store.Entries.Count, Assert.Single(store.Pending).Id));
     }
 }

@@ -21,9 +21,10 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     /// Creates or updates the stored record for an extension and saves it at once. An existing
     /// record is found first by id and then by name+version fingerprint, so a second install of the
     /// same name and version reuses that record, even under a new id. Callers depend on the record
-    /// being saved before they push it into profiles.
+    /// being saved before they push it into profiles. A new extension is refused with null when
+    /// the store already holds 32.
     /// </summary>
-    private InstalledExtension RegisterExtension(
+    private InstalledExtension? RegisterExtension(
         ExtensionManifest manifest, ExtensionSourceKind source, string folder, string id,
         string? webViewId = null)
     {
@@ -50,9 +51,9 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         {
             record.WebViewId = webViewId!;
         }
-        Extensions.AddOrReplace(record);
+        var added = Extensions.AddOrReplace(record);
         Extensions.Save();
-        return record;
+        return added;
     }
 
     public async Task<string?> AddExtensionAsync(string folderPath)
@@ -74,6 +75,11 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         // The id comes from the folder path, so loading the same folder again yields the same id
         // and updates the existing record.
         var record = RegisterExtension(manifest, ExtensionSourceKind.Unpacked, safe, ExtensionPolicy.IdForUnpacked(safe));
+        if (record is null)
+        {
+            Toast?.Invoke(this, "扩展数量已达上限（32 个）");
+            return null;
+        }
         await InstallIntoProfilesAsync(record);
         await AfterExtensionChangeAsync();
         Toast?.Invoke(this, $"已加载扩展：{manifest.Name}");
@@ -101,7 +107,8 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             // derives it, not from the extracted folder. Any failure from the installer or the
             // manifest check below ends in the catch, which shows the message and returns null.
             var record = RegisterExtension(manifest, ExtensionSourceKind.Packaged, installedFolder,
-                ExtensionPolicy.IdForPackage(manifest.Name, Path.GetFileName(packagePath)));
+                ExtensionPolicy.IdForPackage(manifest.Name, Path.GetFileName(packagePath)))
+                ?? throw new InvalidDataException("扩展数量已达上限（32 个）");
             await InstallIntoProfilesAsync(record);
             await AfterExtensionChangeAsync();
             Toast?.Invoke(this, $"已安装扩展包：{manifest.Name}");
@@ -169,7 +176,8 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             var installedFolder = ExtensionPackageInstaller.InstallUserScript(safe, folder, overwrite: true);
             var manifest = ExtensionManifest.Load(installedFolder)
                 ?? throw new InvalidDataException("脚本包装失败");
-            var record = RegisterExtension(manifest, ExtensionSourceKind.UserScript, installedFolder, id);
+            var record = RegisterExtension(manifest, ExtensionSourceKind.UserScript, installedFolder, id)
+                ?? throw new InvalidDataException("扩展数量已达上限（32 个）");
             await InstallIntoProfilesAsync(record);
             await AfterExtensionChangeAsync();
             Toast?.Invoke(this, $"已安装脚本：{manifest.Name}");

@@ -236,8 +236,11 @@ public sealed class ExtensionStore
             entry.Fingerprint.Equals(fingerprint, StringComparison.Ordinal));
     }
 
-    /// <summary>加一条，同 Id 的覆盖（扩展覆盖安装是正常操作），上限 32。</summary>
-    public InstalledExtension AddOrReplace(InstalledExtension record)
+    /// <summary>
+    /// 加一条，同 Id 的覆盖（扩展覆盖安装是正常操作），上限 32。A new record arriving when 32
+    /// entries are held is refused with null, and its pending record is left in place.
+    /// </summary>
+    public InstalledExtension? AddOrReplace(InstalledExtension record)
     {
         // Reinstalling under an existing Id replaces the record in place. The record keeps its
         // position and keeps the earlier install time when that time is positive.
@@ -249,6 +252,10 @@ public sealed class ExtensionStore
                 : record.InstalledAtMs;
             _entries[replaceAt] = record;
             return record;
+        }
+        if (_entries.Count >= 32)
+        {
+            return null;
         }
         // A pending record matches by Id, or by fingerprint when it has one. A synced record with
         // a different Id but the same fingerprint is therefore still recognised.
@@ -269,11 +276,6 @@ public sealed class ExtensionStore
             _pending.RemoveAt(pendingAt);
         }
         _entries.Add(record);
-        // The list is capped at 32 by dropping everything past the 32nd position.
-        if (_entries.Count > 32)
-        {
-            _entries.RemoveRange(32, _entries.Count - 32);
-        }
         return record;
     }
 

@@ -46,7 +46,7 @@ public static class UserScriptParser
 
             var content = line[2..].Trim();
             if (!content.StartsWith('@')) continue;
-            var space = content.IndexOf(' ');
+            var space = content.IndexOfAny([' ', '\t']);
             var key = (space < 0 ? content : content[..space]).ToLowerInvariant();
             var value = space < 0 ? string.Empty : content[(space + 1)..].Trim();
             if (value.Length == 0)

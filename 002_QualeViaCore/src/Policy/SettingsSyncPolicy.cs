@@ -276,7 +276,7 @@ public static class SettingsSyncPolicy
         // Whole numbers become long, so 3.0 is written back as 3 while 2.5 stays double.
         // Magnitudes of 9e15 or more stay double, because near that size a double no longer holds
         // every integer exactly.
-        return Math.Floor(value) == value && Math.Abs(value) < 9e15 ? (long)value : value;
+        return Math.Floor(value) == value && Math.Abs(value) < 9e15 ? (object)(long)value : value;
     }
 
     private static System.Text.Json.Nodes.JsonObject? ParseDocument(string? payloadJson)

@@ -187,14 +187,14 @@ public sealed class BookmarkStore
             .ToList();
 
     /// <summary>
-    /// Compares the whole URL ignoring case, so two URLs that differ only in letter case count as
-    /// the same bookmark.
+    /// Compares the whole URL, trimmed as Add stores it, ignoring case, so two URLs that differ only
+    /// in letter case count as the same bookmark.
     /// </summary>
     public bool Contains(string url) =>
-        _entries.Any(entry => entry.Url.Equals(url, StringComparison.OrdinalIgnoreCase));
+        _entries.Any(entry => entry.Url.Equals(url?.Trim(), StringComparison.OrdinalIgnoreCase));
 
     public Bookmark? Find(string url) =>
-        _entries.FirstOrDefault(entry => entry.Url.Equals(url, StringComparison.OrdinalIgnoreCase));
+        _entries.FirstOrDefault(entry => entry.Url.Equals(url?.Trim(), StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Folder ids match ordinally, so they are case-sensitive, unlike URL lookups.
@@ -546,8 +546,9 @@ public sealed class BookmarkStore
             _entries.RemoveRange(MaxEntries, _entries.Count - MaxEntries);
         }
         // The key keeps folder tombstones (by Id) apart from bookmark tombstones (by URL, ignoring
-        // case), so "f:abc" and "u:abc" never collide. Tombstones past the 60-day cutoff, ones
-        // with neither Id nor Url, and later duplicates are dropped.
+        // case, or by Id when the URL is empty), so "f:abc", "u:abc" and "i:abc" never collide.
+        // Tombstones past the 60-day cutoff, ones with neither Id nor Url, and later duplicates
+        // are dropped.
         var seenTombstones = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         long cutoff = now - TombstoneRetentionMs;
         _tombstones.RemoveAll(tombstone =>
@@ -555,13 +556,14 @@ public sealed class BookmarkStore
             tombstone.Id = (tombstone.Id ?? string.Empty).Trim();
             tombstone.Url = (tombstone.Url ?? string.Empty).Trim();
             tombstone.DeletedAtMs = NormalizeTimestamp(tombstone.DeletedAtMs, now);
-            string key = tombstone.IsFolder ? "f:" + tombstone.Id : "u:" + tombstone.Url;
+            string key = tombstone.IsFolder ? "f:" + tombstone.Id
+                : tombstone.Url.Length > 0 ? "u:" + tombstone.Url : "i:" + tombstone.Id;
             return tombstone.DeletedAtMs < cutoff || (tombstone.Id.Length == 0 && tombstone.Url.Length == 0) || !seenTombstones.Add(key);
         });
-        // Keeps only the first 1000 tombstones in list order.
+        // Keeps only the last 1000 tombstones in list order; AddTombstone appends, so the oldest go.
         if (_tombstones.Count > 1_000)
         {
-            _tombstones.RemoveRange(1_000, _tombstones.Count - 1_000);
+            _tombstones.RemoveRange(0, _tombstones.Count - 1_000);
         }
         // Renumbers every flagged favorite by display order, and those at position MaxFavorites or
         // later lose the flag. For example, with 26 favorites, ranks 0..23 stay and the last two
@@ -616,8 +618,9 @@ public sealed class BookmarkStore
 
     /// <summary>
     /// Ignores a tombstone with neither Id nor Url. Any earlier tombstone of the same kind is
-    /// replaced if it matches the Id, or for bookmarks the URL ignoring case, so each item keeps a
-    /// single latest marker. A zero DeletedAtMs becomes now. The item itself is not removed here.
+    /// replaced if it matches the Id, or for bookmarks a non-empty URL ignoring case, so each item
+    /// keeps a single latest marker. A zero DeletedAtMs becomes now. The item itself is not
+    /// removed here.
     /// </summary>
     public void AddTombstone(BookmarkTombstone tombstone)
     {
@@ -628,7 +631,7 @@ public sealed class BookmarkStore
         tombstone.DeletedAtMs = NormalizeTimestamp(tombstone.DeletedAtMs, NowMs());
         _tombstones.RemoveAll(existing => existing.IsFolder == tombstone.IsFolder
             && (existing.Id.Equals(tombstone.Id, StringComparison.Ordinal)
-                || (!tombstone.IsFolder && existing.Url.Equals(tombstone.Url, StringComparison.OrdinalIgnoreCase))));
+                || (!tombstone.IsFolder && !string.IsNullOrEmpty(tombstone.Url) && existing.Url.Equals(tombstone.Url, StringComparison.OrdinalIgnoreCase))));
         _tombstones.Add(tombstone);
     }
 

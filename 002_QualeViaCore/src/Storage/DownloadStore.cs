@@ -65,7 +65,9 @@ public sealed class DownloadStore
             return;
         }
 
-        _entries.Sort((left, right) => right.CreatedAtUnix.CompareTo(left.CreatedAtUnix));
-        _entries.RemoveRange(Capacity, _entries.Count - Capacity);
+        // OrderByDescending is stable, so records of the same second keep their newest-first order.
+        List<DownloadRecord> newestFirst = _entries.OrderByDescending(entry => entry.CreatedAtUnix).Take(Capacity).ToList();
+        _entries.Clear();
+        _entries.AddRange(newestFirst);
     }
 }
