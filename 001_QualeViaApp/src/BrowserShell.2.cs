@@ -17,6 +17,9 @@ namespace QualeVia.App;
 
 public sealed partial class BrowserShell : INotifyPropertyChanged
 {
+    /// <summary>Shown when RegisterExtension refuses a new extension.</summary>
+    private const string ExtensionLimitMessage = "扩展数量已达上限（32 个）";
+
     /// <summary>
     /// Creates or updates the stored record for an extension and saves it at once. An existing
     /// record is found first by id and then by name+version fingerprint, so a second install of the
@@ -77,7 +80,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         var record = RegisterExtension(manifest, ExtensionSourceKind.Unpacked, safe, ExtensionPolicy.IdForUnpacked(safe));
         if (record is null)
         {
-            Toast?.Invoke(this, "扩展数量已达上限（32 个）");
+            Toast?.Invoke(this, ExtensionLimitMessage);
             return null;
         }
         await InstallIntoProfilesAsync(record);
@@ -108,7 +111,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             // manifest check below ends in the catch, which shows the message and returns null.
             var record = RegisterExtension(manifest, ExtensionSourceKind.Packaged, installedFolder,
                 ExtensionPolicy.IdForPackage(manifest.Name, Path.GetFileName(packagePath)))
-                ?? throw new InvalidDataException("扩展数量已达上限（32 个）");
+                ?? throw new InvalidDataException(ExtensionLimitMessage);
             await InstallIntoProfilesAsync(record);
             await AfterExtensionChangeAsync();
             Toast?.Invoke(this, $"已安装扩展包：{manifest.Name}");
@@ -177,7 +180,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             var manifest = ExtensionManifest.Load(installedFolder)
                 ?? throw new InvalidDataException("脚本包装失败");
             var record = RegisterExtension(manifest, ExtensionSourceKind.UserScript, installedFolder, id)
-                ?? throw new InvalidDataException("扩展数量已达上限（32 个）");
+                ?? throw new InvalidDataException(ExtensionLimitMessage);
             await InstallIntoProfilesAsync(record);
             await AfterExtensionChangeAsync();
             Toast?.Invoke(this, $"已安装脚本：{manifest.Name}");

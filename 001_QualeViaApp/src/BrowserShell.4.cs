@@ -403,7 +403,7 @@ namespace QualeVia.App
             // The extension id is derived from the manifest name and the package's file name.
             InstalledExtension extension = RegisterExtension(install.Manifest, ExtensionSourceKind.Packaged,
                 install.FolderPath, ExtensionPolicy.IdForPackage(install.Manifest.Name, Path.GetFileName(packagePath)));
-            if (extension == null) { Toast?.Invoke(this, "扩展数量已达上限（32 个）"); return null; }
+            if (extension == null) { Toast?.Invoke(this, ExtensionLimitMessage); return null; }
             // Profile installation and the change handling both finish before the success toast,
             // and the new id is returned; failure paths return null.
             await InstallIntoProfilesAsync(extension).ConfigureAwait(true);
