@@ -2,8 +2,8 @@
  * Creates each tab's WebView2 and drives what a tab shows. EnsureViewAsync builds the control in the
  * pane host, creates its core from the one shared environment (in private mode for private tabs,
  * otherwise under the tab's runtime profile), applies the shared engine settings and subscribes the
- * tab's WebView2 events to the handlers in BrowserShell.3.cs and .4.cs, including request blocking
- * through ApplyRequestPolicy. The navigation members turn address text into a route, an address or
+ * tab's WebView2 events to the handlers in BrowserShell.WebViewEvents.cs and
+ * BrowserShell.SessionAndData.cs, including request blocking through ApplyRequestPolicy. The navigation members turn address text into a route, an address or
  * a search, and the tab members select, move, pin, mute, close and reopen tabs. Page tools cover
  * find, zoom, print and save. Zoom set here, in the view or by a site's stored level keeps tab.Zoom,
  * the engine zoom and Settings.SiteZoomLevels in step; _suppressZoomPersist marks the shell's own
