@@ -329,7 +329,7 @@ namespace QualeVia.App
                 host.Children.Add(view);
                 CoreWebView2ControllerOptions options = environment.CreateCoreWebView2ControllerOptions();
                 // When RuntimeProfileName returns null, ProfileName is left at its default.
-                string profileName = ProfilePolicy.RuntimeProfileName(Settings.ActiveProfile, "默认");
+                string profileName = ProfilePolicy.RuntimeProfileName(Settings.ActiveProfile, ProfilePolicy.DefaultName);
                 if (profileName != null) options.ProfileName = profileName;
                 await view.EnsureCoreWebView2Async(environment, options).ConfigureAwait(true);
                 return view;

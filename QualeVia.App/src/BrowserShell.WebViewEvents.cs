@@ -615,7 +615,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             // If the pop-up cannot be created, the address opens in a tab instead.
             e.Handled = true;
             // An empty address opens the home route in the replacement tab.
-            _ = NewTabAsync(uri.Length > 0 ? uri : "browser://home", parent.IsPrivate, activate: true, openedFromLink: false);
+            _ = NewTabAsync(uri.Length > 0 ? uri : UrlPolicy.HomeUrl, parent.IsPrivate, activate: true, openedFromLink: false);
         }
         finally
         {

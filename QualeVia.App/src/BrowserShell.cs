@@ -118,7 +118,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     public Panel? SecondaryContentHost { get => _secondaryContentHost; set => _secondaryContentHost = value; }
     public bool SplitEnabled { get; private set; }
     public IReadOnlyList<QuickSite> QuickSites => QuickSitePolicy.Resolve(
-        Settings.QuickSites, Settings.HiddenQuickHosts, 6);
+        Settings.QuickSites, Settings.HiddenQuickHosts, QuickSitePolicy.DefaultSlots);
 
     public int ActivePane => _activePane;
     /// <summary>
@@ -221,7 +221,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         // Only the first 12 closed-tab snapshots are kept for reopening.
         var snapshot = raw.Sanitized();
         WindowBounds = snapshot.Window;
-        _closedTabs.AddRange(snapshot.ClosedTabs.Take(12));
+        _closedTabs.AddRange(snapshot.ClosedTabs.Take(SessionSnapshot.ClosedTabLimit));
 
         var tabs = new List<BrowserTab>();
 
@@ -286,7 +286,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         var profile = ProfilePolicy.Sanitize(profileName ?? Settings.ActiveProfile);
         var tab = new BrowserTab(isPrivate, profile)
         {
-            Url = string.IsNullOrWhiteSpace(url) ? "browser://home" : url,
+            Url = string.IsNullOrWhiteSpace(url) ? UrlPolicy.HomeUrl : url,
             Title = title,
             IsDesktop = isDesktop,
             IsPinned = pinned,

@@ -135,7 +135,7 @@ public partial class MainWindow : Window
         // Extensions are pulled on this 5-minute tick and also on every window activation.
         _extensionPullTimer.Tick += async (_, _) => await PullExtensionsIfDueAsync();
         // The budget box offers the values 1 through 8.
-        for (int i = 1; i <= 8; i++) BudgetBox.Items.Add(i);
+        for (int i = BrowserSettings.MinLiveTabBudget; i <= BrowserSettings.MaxLiveTabBudget; i++) BudgetBox.Items.Add(i);
         SuggestionList.PreviewMouseLeftButtonUp += OnSuggestionClick;
         ContentArea.SizeChanged += (_, _) => PositionOverlays();
         Loaded += OnLoaded;

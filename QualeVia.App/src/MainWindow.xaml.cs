@@ -299,7 +299,7 @@ public partial class MainWindow : Window
         ProfileButton.ToolTip = "个人资料：" + _shell.ActiveProfile + " · 新建标签页使用此资料";
         // The remove button is disabled for the profile named "默认" and whenever only one profile
         // exists, so removal can never leave zero profiles.
-        RemoveProfileButton.IsEnabled = _shell.ActiveProfile != "默认"
+        RemoveProfileButton.IsEnabled = _shell.ActiveProfile != ProfilePolicy.DefaultName
             && _shell.Settings.Profiles.Count > 1;
     }
 

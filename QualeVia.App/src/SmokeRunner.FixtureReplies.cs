@@ -37,7 +37,7 @@ public static partial class SmokeRunner
                 _ when path.StartsWith("/api/sync/v3/pull", StringComparison.Ordinal) =>
                     ("200 OK", path.Contains("scopes=extensions", StringComparison.Ordinal)
                         ? $$$"""
-                            {"ok":true,"proActive":false,"scopes":{"extensions":{"version":5,"encryptionMode":"none","updatedAt":1700000001000,"payload":{{{remoteExtensionsPayload}}}}},"remoteDevices":[]}
+                            {"ok":true,"proActive":false,"scopes":{"extensions":{"version":5,"encryptionMode":"none","updatedAt":{{{RemoteExtensionsUpdatedAt}}},"payload":{{{remoteExtensionsPayload}}}}},"remoteDevices":[]}
                             """
                         : path.Contains("scopes=bookmarks", StringComparison.Ordinal)
                             ? """

@@ -195,7 +195,7 @@ public static partial class SmokeRunner
             results["defaultTheme"] = shell.Settings.Theme.ToString();
             // The new-tab page must show at least six quick-access tiles and a wallpaper layer,
             // and a fresh profile must default to the light theme.
-            if (home.QuickSiteCount < 6) failures.Add("new-tab page did not seed quick-access tiles");
+            if (home.QuickSiteCount < QuickSitePolicy.DefaultSlots) failures.Add("new-tab page did not seed quick-access tiles");
             if (!home.HasWallpaperBackground) failures.Add("new-tab page painted no wallpaper layer");
             if (shell.Settings.Theme != ThemeMode.Light) failures.Add("default theme is not light");
 
@@ -314,7 +314,7 @@ public static partial class SmokeRunner
             }
             else failures.Add("profile creation failed");
 
-            results["profileRestored"] = shell.SetActiveProfile("默认");
+            results["profileRestored"] = shell.SetActiveProfile(ProfilePolicy.DefaultName);
             // The step ends by removing the profile, so the next run on this data folder can
             // create it again.
             results["profileRemoved"] = await shell.RemoveProfileAsync("工作");

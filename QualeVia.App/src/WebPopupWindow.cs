@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
+using QualeVia.Core.Policy;
 
 namespace QualeVia.App;
 
@@ -34,7 +35,7 @@ public sealed class WebPopupWindow : Window
         CoreWebView2Environment environment,
         bool inPrivate,
         CoreWebView2WindowFeatures features,
-        string profileName = "默认")
+        string profileName = ProfilePolicy.DefaultName)
     {
         _environment = environment;
         _inPrivate = inPrivate;
@@ -93,7 +94,7 @@ public sealed class WebPopupWindow : Window
         {
             var controllerOptions = _environment.CreateCoreWebView2ControllerOptions();
             // A null result leaves the controller on its default profile.
-            var runtimeProfile = QualeVia.Core.Policy.ProfilePolicy.RuntimeProfileName(_profileName, "默认");
+            var runtimeProfile = ProfilePolicy.RuntimeProfileName(_profileName, ProfilePolicy.DefaultName);
             if (runtimeProfile is not null)
                 controllerOptions.ProfileName = runtimeProfile;
             await _view.EnsureCoreWebView2Async(_environment, controllerOptions);
