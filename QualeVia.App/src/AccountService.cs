@@ -171,10 +171,10 @@ public sealed class AccountService
             using var document = JsonDocument.Parse(body);
             // A reply without a scopes object yields neither data nor error.
             if (!document.RootElement.TryGetProperty("scopes", out var scopes)) return (null, null);
-            if (!scopes.TryGetProperty(scope, out var settings)) return (new RemoteSettings(0, 0, string.Empty) { Supported = false }, null);
-            var version = settings.TryGetProperty("version", out var versionElement) && versionElement.TryGetInt32(out var v) ? v : 0;
-            var updated = settings.TryGetProperty("updatedAt", out var updatedElement) && updatedElement.TryGetInt64(out var u) ? u : 0L;
-            var payload = settings.TryGetProperty("payload", out var payloadElement) && payloadElement.ValueKind != JsonValueKind.Null ? payloadElement.GetRawText() : string.Empty;
+            if (!scopes.TryGetProperty(scope, out var entry)) return (new RemoteSettings(0, 0, string.Empty) { Supported = false }, null);
+            var version = entry.TryGetProperty("version", out var versionElement) && versionElement.TryGetInt32(out var v) ? v : 0;
+            var updated = entry.TryGetProperty("updatedAt", out var updatedElement) && updatedElement.TryGetInt64(out var u) ? u : 0L;
+            var payload = entry.TryGetProperty("payload", out var payloadElement) && payloadElement.ValueKind != JsonValueKind.Null ? payloadElement.GetRawText() : string.Empty;
             // Missing version or updatedAt read as 0; version 0 with an empty payload is reported
             // as no data rather than as a RemoteSettings.
             return version == 0 && payload.Length == 0 ? (null, null) : (new RemoteSettings(version, updated, payload), null);

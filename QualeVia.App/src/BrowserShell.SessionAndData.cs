@@ -295,7 +295,7 @@ namespace QualeVia.App
                 // main host, and then disposed.
                 if (temporary != null)
                 {
-                    if (temporary.Parent is Panel carrier) carrier.Children.Remove(temporary);
+                    if (temporary.Parent is Panel parentPanel) parentPanel.Children.Remove(temporary);
                     else _contentHost?.Children.Remove(temporary);
                     try { temporary.Dispose(); } catch (Exception) { }
                 }

@@ -155,9 +155,9 @@ public partial class MainWindow : Window
             UpdateDownloadsChrome();
         }
         // Rebinds the start page only if the active tab is a home tab and is the one the page is
-        // currently bound to (`_boundHomeTab`), so it picks up the changed data with the right
+        // currently bound to (`_boundHomeTabId`), so it picks up the changed data with the right
         // private flag.
-        if (_shell.ActiveTab is { IsHome: true } home && _boundHomeTab == home.Id)
+        if (_shell.ActiveTab is { IsHome: true } home && _boundHomeTabId == home.Id)
         {
             HomePage.Bind(_shell, home.IsPrivate);
         }

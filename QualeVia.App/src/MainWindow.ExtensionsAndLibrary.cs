@@ -612,13 +612,13 @@ public partial class MainWindow
     /// </summary>
     private void RebuildFolderFilter(string? selectId = null)
     {
-        var previous = selectId ?? _bookmarkFolderFilter;
+        var wantedId = selectId ?? _bookmarkFolderFilter;
         FolderFilter.Items.Clear();
         FolderFilter.Items.Add(new FolderChoice(string.Empty, "全部书签"));
         foreach (var folder in _shell.Bookmarks.Folders)
             FolderFilter.Items.Add(new FolderChoice(folder.Id, folder.Name));
 
-        var chosen = FolderFilter.Items.Cast<FolderChoice>().FirstOrDefault(choice => choice.Id == previous)
+        var chosen = FolderFilter.Items.Cast<FolderChoice>().FirstOrDefault(choice => choice.Id == wantedId)
                      ?? (FolderChoice)FolderFilter.Items[0];
         _bookmarkFolderFilter = chosen.Id;
         // Setting SelectedItem raises OnFolderFilterChanged, which stores the same id again.

@@ -58,8 +58,8 @@ public partial class MainWindow : Window
     /// chrome.
     /// </summary>
     private BrowserTab? _observedTab;
-    private Guid? _boundHomeTab;
-    private Guid? _boundHomeTab2;
+    private Guid? _boundHomeTabId;
+    private Guid? _boundHomeTab2Id;
     private bool _homeDirty = true;
     private bool _syncingAddress;
     /// <summary>

@@ -146,7 +146,7 @@ public partial class MainWindow : Window
     /// </summary>
     private bool BindPaneHome(int pane, StartPage page, BrowserTab? tab, bool force)
     {
-        var bound = pane == 0 ? _boundHomeTab : _boundHomeTab2;
+        var bound = pane == 0 ? _boundHomeTabId : _boundHomeTab2Id;
 
         if (tab is null || !tab.IsHome)
         {
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
         page.Bind(_shell, tab.IsPrivate);
         // The bound id is recorded per pane, so the same home tab moved between panes is rebound
         // in its new pane.
-        if (pane == 0) _boundHomeTab = tab.Id; else _boundHomeTab2 = tab.Id;
+        if (pane == 0) _boundHomeTabId = tab.Id; else _boundHomeTab2Id = tab.Id;
         return true;
     }
 
@@ -250,9 +250,9 @@ public partial class MainWindow : Window
     {
         // Grants are matched by raw host, so all grants stored for any origin with that host are
         // listed for this tab.
-        var origin = UrlPolicy.RawHost(tab.Url);
-        var grants = _shell.Settings.PermissionGrants
-            .Where(grant => UrlPolicy.RawHost(grant.Origin) == origin)
+        var host = UrlPolicy.RawHost(tab.Url);
+        var labels = _shell.Settings.PermissionGrants
+            .Where(grant => UrlPolicy.RawHost(grant.Origin) == host)
             .Select(grant =>
             {
                 // Kinds without a label of their own get the generic one, so a new permission
@@ -263,9 +263,9 @@ public partial class MainWindow : Window
 
         // Example: a camera grant that is allowed and a microphone grant that is blocked give
         // "已记住：摄像头：允许 · 麦克风：阻止".
-        return grants.Count == 0
+        return labels.Count == 0
             ? "此站点暂无已记住的权限。"
-            : "已记住：" + string.Join(" · ", grants);
+            : "已记住：" + string.Join(" · ", labels);
     }
 
     private void UpdateDownloadBadge()

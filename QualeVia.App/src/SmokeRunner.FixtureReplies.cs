@@ -19,9 +19,9 @@ public static partial class SmokeRunner
         try
         {
             await using var stream = client.GetStream();
-            var (method, path, body) = await ReadHttpRequestAsync(stream).ConfigureAwait(false);
+            var (_, path, body) = await ReadHttpRequestAsync(stream).ConfigureAwait(false);
             // Set for every request, including unknown paths, before the reply is chosen.
-            fixtureLog.LastPullPath = path;
+            fixtureLog.LastRequestPath = path;
             // Login, me, push and logout must match the whole path, so any query string on them
             // falls through to 404. Pull matches by prefix and then by query text, checking
             // extensions before bookmarks: "/api/sync/v3/pull?scopes=bookmarks" gets the bookmarks
@@ -52,9 +52,9 @@ public static partial class SmokeRunner
             };
             // Content-Length counts UTF-8 bytes, the same encoding used to send, so non-ASCII text
             // still gets the right length.
-            var head =
+            var response =
                 $"HTTP/1.1 {status}\r\nContent-Type: application/json\r\nContent-Length: {Encoding.UTF8.GetByteCount(responseJson)}\r\nConnection: close\r\n\r\n{responseJson}";
-            await stream.WriteAsync(Encoding.UTF8.GetBytes(head)).ConfigureAwait(false);
+            await stream.WriteAsync(Encoding.UTF8.GetBytes(response)).ConfigureAwait(false);
             await stream.FlushAsync().ConfigureAwait(false);
         }
         catch (IOException)

@@ -32,15 +32,15 @@ public static partial class SmokeRunner
     private sealed class FixtureLog
     {
         private readonly object _gate = new();
-        private string _lastPullPath = string.Empty;
+        private string _lastRequestPath = string.Empty;
         private string _lastPushBody = string.Empty;
         private int _extensionsVersion = 6;
 
-        /// <summary>Path of the latest request of any kind, despite the name.</summary>
-        public string LastPullPath
+        /// <summary>Path of the latest request of any kind.</summary>
+        public string LastRequestPath
         {
-            get { lock (_gate) return _lastPullPath; }
-            set { lock (_gate) _lastPullPath = value; }
+            get { lock (_gate) return _lastRequestPath; }
+            set { lock (_gate) _lastRequestPath = value; }
         }
 
         public string LastPushBody

@@ -141,7 +141,7 @@ public static partial class SmokeRunner
                 // the adBlockEnabled key, which proves the settings body was really returned.
                 results["accountPull"] = pulled != null &&
                                          pulled.PayloadJson.Contains("adBlockEnabled", StringComparison.Ordinal);
-                if (!(results["accountPull"] is true)) failures.Add($"settings pull failed: {pullMessage}");
+                if (results["accountPull"] is not true) failures.Add($"settings pull failed: {pullMessage}");
 
                 var (pushed, _, _, pushMessage) = await account.PushSettingsAsync(
                     new { adBlockEnabled = true, updatedAt = 1_700_000_000_000L }, pulled?.Version ?? 0);
@@ -154,7 +154,7 @@ public static partial class SmokeRunner
                 // return a payload that contains an "items" property.
                 results["accountBookmarksPull"] = bmPulled != null &&
                                                   bmPulled.PayloadJson.Contains("\"items\"", StringComparison.Ordinal);
-                if (!(results["accountBookmarksPull"] is true))
+                if (results["accountBookmarksPull"] is not true)
                     failures.Add($"bookmark pull failed: {bmPullMessage}");
 
                 // An empty folder and item list is enough to exercise the push path; the base
@@ -226,7 +226,7 @@ public static partial class SmokeRunner
             if (!window.HomeForSmoke.HasWallpaperImage)
                 failures.Add("custom wallpaper was not painted on the new-tab page");
             CaptureWindow(window, Path.Combine(smokeFolder, "01d-wallpaper.png"));
-            // Setting the mode to Off with an empty path clears the custom image, so the home
+            // Setting the mode to None with an empty path clears the custom image, so the home
             // screenshots that follow are not affected by it.
             shell.SetWallpaper(WallpaperMode.None, string.Empty);
             window.RefreshHomeForSmoke();
@@ -374,12 +374,12 @@ public static partial class SmokeRunner
             // ExecuteScriptAsync returns a JSON-encoded value, such as "1" in quotes when the
             // attribute is set or null when it is not; the "null" fallback for a missing core is
             // treated the same way.
-            var extensionRuns = core == null
+            var extensionMarker = core == null
                 ? "null"
                 : await core.ExecuteScriptAsync("document.documentElement.getAttribute('data-selsania-smoke-extension')");
             // The check only looks for the character 1 in the returned text: the quoted string "1"
             // passes, and the null result does not.
-            results["extensionRuns"] = extensionRuns.Contains('1');
+            results["extensionRuns"] = extensionMarker.Contains('1');
             if (extensionId == null || results["extensionRuns"] is not true)
                 failures.Add("extension did not load or its content script did not run");
 
@@ -545,13 +545,13 @@ public static partial class SmokeRunner
                                                              StringComparison.Ordinal);
                     // 过期版本推一次应触发冲突，随后用权威版本重试即可通过。
                     var stalePush = await account.PushExtensionsAsync(shell.BuildExtensionsSyncPayload(), 0);
-                    results["extensionSyncWorkerConflict"] = stalePush.Item3 != null;
+                    results["extensionSyncWorkerConflict"] = stalePush.Conflict != null;
                     // When no conflict came back, the stale result is reused as the retry result;
                     // its version is not 2, so the retry check fails as well.
-                    var retryPush = stalePush.Item3 is { } authority
+                    var retryPush = stalePush.Conflict is { } authority
                         ? await account.PushExtensionsAsync(shell.BuildExtensionsSyncPayload(), authority.Version)
                         : stalePush;
-                    results["extensionSyncWorkerRetry"] = retryPush.Item1 && retryPush.Item2 == 2;
+                    results["extensionSyncWorkerRetry"] = retryPush.Success && retryPush.Version == 2;
                     if (results["extensionSyncWorkerPush"] is not true || results["extensionSyncWorkerPull"] is not true
                                                                        || results["extensionSyncWorkerConflict"] is not true
                                                                        || results["extensionSyncWorkerRetry"] is not true)
@@ -566,21 +566,21 @@ public static partial class SmokeRunner
             }
 
             // 本地安装同名扩展应当采纳待选记录。
-            var persistedDir = Path.Combine(smokeFolder, "smoke-remote-only");
-            System.IO.Directory.CreateDirectory(persistedDir);
+            var remoteOnlyDir = Path.Combine(smokeFolder, "smoke-remote-only");
+            System.IO.Directory.CreateDirectory(remoteOnlyDir);
             // The manifest name matches the pending Remote Only record, so installing this folder
             // exercises adoption of a pending remote choice.
-            File.WriteAllText(Path.Combine(persistedDir, "manifest.json"),
+            File.WriteAllText(Path.Combine(remoteOnlyDir, "manifest.json"),
                 """{"manifest_version":3,"name":"Remote Only","version":"1.0.0"}""");
-            var persistedRemoteId = await shell.AddExtensionAsync(persistedDir);
-            var persistedLocal = persistedRemoteId != null ? shell.Extensions.FindById(persistedRemoteId) : null;
+            var remoteOnlyId = await shell.AddExtensionAsync(remoteOnlyDir);
+            var remoteOnlyLocal = remoteOnlyId != null ? shell.Extensions.FindById(remoteOnlyId) : null;
             // The adopted install must keep the disabled state of the pending record; the test
             // extension is removed right afterwards.
-            results["extensionPendingAdopted"] = persistedLocal is { Enabled: false }
+            results["extensionPendingAdopted"] = remoteOnlyLocal is { Enabled: false }
                                                  && shell.Extensions.Pending.All(item => item.Id != "eeeeeeeeeeeeeeeeeeeeeeeeeeeeeeee");
             if (results["extensionPendingAdopted"] is not true)
                 failures.Add("pending extension choices were not adopted on local install");
-            if (persistedRemoteId != null) await shell.RemoveExtensionAsync(persistedRemoteId);
+            if (remoteOnlyId != null) await shell.RemoveExtensionAsync(remoteOnlyId);
 
             // Chrome/Edge 扩展导入：用本地伪造的用户数据目录，取每个扩展的最新版本。
             var chromeRoot = Path.Combine(smokeFolder, "chrome-user-data");
@@ -642,29 +642,28 @@ public static partial class SmokeRunner
             await WaitUntilAsync(() => tab.Core != null, 15_000);
             await Task.Delay(400);
 
-            var editorPath = Path.Combine(smokeFolder, "smoke-extension.zip");
+            var packagePath = Path.Combine(smokeFolder, "smoke-extension.zip");
             // The using block disposes the archive, which finishes writing the zip, before any
             // install tries to read it. Create mode refuses an existing file, so a previous run's
             // zip is deleted first.
-            File.Delete(editorPath);
-            using (var editorArchive = ZipFile.Open(editorPath, ZipArchiveMode.Create))
+            File.Delete(packagePath);
+            using (var packageArchive = ZipFile.Open(packagePath, ZipArchiveMode.Create))
             {
-                WriteZipEntry(editorArchive, "smoke-pack/manifest.json", """
+                WriteZipEntry(packageArchive, "smoke-pack/manifest.json", """
                 {"manifest_version":3,"name":"Smoke Package","version":"2.0.0",
                  "content_scripts":[{"matches":["<all_urls>"],"js":["pack.js"]}]}
                 """);
-                WriteZipEntry(editorArchive, "smoke-pack/pack.js", "void 0;");
+                WriteZipEntry(packageArchive, "smoke-pack/pack.js", "void 0;");
             }
-            var packagedId = await shell.InstallExtensionPackageAsync(editorPath);
-            string? packageError = null;
+            var packagedId = await shell.InstallExtensionPackageAsync(packagePath);
             // A direct install into a separate folder records its own result and error for
             // diagnosis; only the install through the shell can add a failure.
-            var packageResult = ExtensionPackage.Install(editorPath,
-                Path.Combine(smokeFolder, "pkg-direct"), out packageError);
+            var packageResult = ExtensionPackage.Install(packagePath,
+                Path.Combine(smokeFolder, "pkg-direct"), out var packageError);
             results["extensionPackageDirect"] = packageResult != null;
             results["extensionPackageError"] = packageError;
             var packaged = packagedId != null ? shell.Extensions.FindById(packagedId) : null;
-            // The packaged install must be recorded as a utility package, and its manifest must
+            // The packaged install must be recorded with the Packaged source, and its manifest must
             // exist in the folder the registry points to.
             results["extensionPackagedInstalled"] = packaged is { Source: ExtensionSourceKind.Packaged } &&
                                                     File.Exists(Path.Combine(packaged.DirectoryPath, "manifest.json"));
@@ -682,10 +681,10 @@ public static partial class SmokeRunner
                     failures.Add("packaged extension removal did not tombstone the record");
             }
 
-            var marker = Path.Combine(smokeFolder, "smoke-marker.user.js");
+            var userScriptPath = Path.Combine(smokeFolder, "smoke-marker.user.js");
             // The user script header sets a version of 1.4.0 and matches every URL. Its body sets
             // a second marker attribute, read back below the same way as the extension marker.
-            File.WriteAllText(marker, """
+            File.WriteAllText(userScriptPath, """
             // ==UserScript==
             // @name        Smoke UserScript
             // @namespace   https://selsania.test/smoke
@@ -696,7 +695,7 @@ public static partial class SmokeRunner
             // ==/UserScript==
             document.documentElement.setAttribute('data-selsania-smoke-userscript', '1');
             """);
-            var userScriptId = await shell.InstallUserScriptAsync(marker);
+            var userScriptId = await shell.InstallUserScriptAsync(userScriptPath);
             var scripted = userScriptId != null ? shell.Extensions.FindById(userScriptId) : null;
             // The property pattern passes only when the installed entry is a user script with
             // exactly version 1.4.0 from its header; a null entry fails the pattern.
@@ -807,9 +806,9 @@ public static partial class SmokeRunner
             if (results["tabMenuOpened"] is not true) failures.Add("tab context menu did not open");
 
             // 收藏 / 文件夹
-            var tmpFolder = shell.Bookmarks.Folders.FirstOrDefault(item => item.Name == "冒烟测试")
+            var bookmarkFolder = shell.Bookmarks.Folders.FirstOrDefault(item => item.Name == "冒烟测试")
                             ?? shell.CreateBookmarkFolder("冒烟测试");
-            shell.AddBookmark(tab, "平台工程实践", tmpFolder?.Id ?? string.Empty, isFavorite: true);
+            shell.AddBookmark(tab, "平台工程实践", bookmarkFolder?.Id ?? string.Empty, isFavorite: true);
             results["favoriteCount"] = shell.Bookmarks.Favorites.Count;
             results["bookmarkFolders"] = shell.Bookmarks.Folders.Count;
             if (shell.Bookmarks.Favorites.Count == 0) failures.Add("favorite bookmark was not saved");
@@ -862,7 +861,7 @@ public static partial class SmokeRunner
             // The saved snapshot must keep split mode and place at least one tab in pane 1, so the
             // layout can be rebuilt on restart.
             results["splitInSession"] = splitPersisted?.SplitEnabled == true &&
-                                        splitPersisted.Tabs.Any(tab => tab.Pane == 1);
+                                        splitPersisted.Tabs.Any(item => item.Pane == 1);
             if (results["splitInSession"] is not true) failures.Add("split layout did not reach session.json");
 
             // Split view is closed again and only recorded, so the remaining checks run on a
@@ -914,10 +913,10 @@ public static partial class SmokeRunner
 
                 // The tab opened for the article is closed. A null active tab is skipped, so this
                 // step cannot throw.
-                var removeTab = shell.ActiveTab;
-                if (removeTab != null)
+                var articleTab = shell.ActiveTab;
+                if (articleTab != null)
                 {
-                    await shell.CloseTabAsync(removeTab);
+                    await shell.CloseTabAsync(articleTab);
                 }
                 await Task.Delay(300);
             }

@@ -44,8 +44,8 @@ public sealed class UpdateService
     {
         var env = Environment.GetEnvironmentVariable(ManifestVariable);
         if (!string.IsNullOrWhiteSpace(env)) return env.Trim();
-        var localAppDir = Path.Combine(AppContext.BaseDirectory, "update.json");
-        if (File.Exists(localAppDir)) return new Uri(localAppDir).AbsoluteUri;
+        var besideProgram = Path.Combine(AppContext.BaseDirectory, "update.json");
+        if (File.Exists(besideProgram)) return new Uri(besideProgram).AbsoluteUri;
         var local = Path.Combine(AppPaths.StateFolder, "update.json");
         return File.Exists(local) ? new Uri(local).AbsoluteUri : null;
     }

@@ -86,9 +86,9 @@ public sealed class WebPopupWindow : Window
         // Use the environment captured above. A private popup sets no profile name.
         if (_inPrivate)
         {
-            var hiddenOptions = _environment.CreateCoreWebView2ControllerOptions();
-            hiddenOptions.IsInPrivateModeEnabled = true;
-            await _view.EnsureCoreWebView2Async(_environment, hiddenOptions);
+            var privateOptions = _environment.CreateCoreWebView2ControllerOptions();
+            privateOptions.IsInPrivateModeEnabled = true;
+            await _view.EnsureCoreWebView2Async(_environment, privateOptions);
         }
         else
         {
@@ -116,13 +116,13 @@ public sealed class WebPopupWindow : Window
         {
             // Reading the callback into a local makes the null check and the call use the same
             // delegate.
-            var f = PopupRequested;
-            if (f is not null)
+            var handler = PopupRequested;
+            if (handler is not null)
             {
                 // Handled is set before the callback runs, so the request is settled right away.
                 // The returned task is discarded, not awaited.
                 e.Handled = true;
-                _ = f(e);
+                _ = handler(e);
             }
             else
             {
