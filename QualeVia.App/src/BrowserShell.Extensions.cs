@@ -52,7 +52,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
         // it was.
         if (!string.IsNullOrWhiteSpace(webViewId))
         {
-            record.WebViewId = webViewId!;
+            record.WebViewId = webViewId;
         }
         var added = Extensions.AddOrReplace(record);
         Extensions.Save();
@@ -228,7 +228,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             record.LastError = "manifest.json 无法解析";
             Extensions.Save();
             await RefreshExtensionsAsync();
-            Toast?.Invoke(this, record.LastError!);
+            Toast?.Invoke(this, record.LastError);
             return;
         }
         record.RefreshFrom(manifest, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());

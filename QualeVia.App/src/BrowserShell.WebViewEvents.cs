@@ -750,12 +750,11 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
             string.IsNullOrWhiteSpace(e.ResultFilePath) ? null : Path.GetFileName(e.ResultFilePath),
             DownloadPolicy.GuessFileName(operation.Uri));
 
-        string target = Path.Combine(AppPaths.DownloadsFolder, suggested);
         // A candidate counts as taken if a file of that name already exists in the downloads
         // folder, or if a listed download targets that path. The path comparison ignores case. As
         // a result, two downloads started together do not get the same path before either file
         // exists.
-        target = Path.Combine(AppPaths.DownloadsFolder, DownloadPolicy.UniqueName(suggested,
+        string target = Path.Combine(AppPaths.DownloadsFolder, DownloadPolicy.UniqueName(suggested,
             candidate => File.Exists(Path.Combine(AppPaths.DownloadsFolder, candidate))
                          || Downloads.Any(d => d.Path.Equals(Path.Combine(AppPaths.DownloadsFolder, candidate), StringComparison.OrdinalIgnoreCase))));
 

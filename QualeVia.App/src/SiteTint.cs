@@ -44,8 +44,7 @@ public static class SiteTint
     public static Brush BrushFor(int index)
     {
         // Negative positions reuse the positive slot: index -3 gives 3 % 8 = 3.
-        var value = Math.Abs(index) % Brushes.Length;
-        return Brushes[value];
+        return Brushes[Math.Abs(index) % Brushes.Length];
     }
 
     public static Brush SoftFor(int index)
