@@ -192,7 +192,7 @@ public sealed class AccountService
             deviceId = DeviceId,
             deviceName = DeviceName,
             platform = "windows",
-            scopes = new System.Collections.Generic.Dictionary<string, object?> { [scope] = new { baseVersion, encryptionMode = "none", payload } },
+            scopes = new Dictionary<string, object?> { [scope] = new { baseVersion, encryptionMode = "none", payload } },
         }, true).ConfigureAwait(false);
         // 409 returns the server's current copy from ParseConflict, which may be null, together
         // with the unchanged base version.

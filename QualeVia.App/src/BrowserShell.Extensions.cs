@@ -612,7 +612,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     {
         Directory.CreateDirectory(AppPaths.ArticlesFolder);
         File.WriteAllText(ArticlePath(article), ReadingArticlePolicy.BuildOfflineHtml(
-            article, Core.Models.ReadingSettings.From(Settings.Reader)));
+            article, ReadingSettings.From(Settings.Reader)));
     }
 
     public async Task OpenReadingArticleAsync(ReadingArticle article)
@@ -705,7 +705,7 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     /// </summary>
     public bool SetActiveProfile(string name)
     {
-        var clean = Core.Policy.ProfilePolicy.Sanitize(name);
+        var clean = ProfilePolicy.Sanitize(name);
         var matched = Settings.Profiles.FirstOrDefault(item => item.Equals(clean, StringComparison.OrdinalIgnoreCase));
         // The match ignores case, but the stored spelling is what becomes active. Asking for the
         // profile already active returns false, with no save or notification.
@@ -727,12 +727,12 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     {
         // Validation runs on the raw name, and the sanitized form is what gets stored and made
         // active, so new tabs use the new profile right away.
-        if (!Core.Policy.ProfilePolicy.CanCreate(name, Settings.Profiles))
+        if (!ProfilePolicy.CanCreate(name, Settings.Profiles))
         {
             Toast?.Invoke(this, "资料名称为空、重复或数量已达上限");
             return false;
         }
-        var clean = Core.Policy.ProfilePolicy.Sanitize(name);
+        var clean = ProfilePolicy.Sanitize(name);
         Settings.Profiles.Add(clean);
         Settings.ActiveProfile = clean;
         SaveSettings();

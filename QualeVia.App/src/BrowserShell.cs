@@ -38,8 +38,8 @@ public sealed partial class BrowserShell : INotifyPropertyChanged
     /// Each store starts over a file in the temp folder, so these properties are non-null until
     /// InitializeAsync assigns the loaded stores.
     /// </summary>
-    public QualeVia.Core.Storage.HistoryStore History { get; private set; } = new(Path.Combine(Path.GetTempPath(), "selsania-unused.json"));
-    public QualeVia.Core.Storage.BookmarkStore Bookmarks { get; private set; } = new(Path.Combine(Path.GetTempPath(), "selsania-unused.json"));
+    public HistoryStore History { get; private set; } = new(Path.Combine(Path.GetTempPath(), "selsania-unused.json"));
+    public BookmarkStore Bookmarks { get; private set; } = new(Path.Combine(Path.GetTempPath(), "selsania-unused.json"));
     public DownloadStore DownloadsStore { get; private set; } = new(Path.Combine(Path.GetTempPath(), "selsania-unused.json"));
     public ReadingListStore ReadingList { get; private set; } = new(Path.Combine(Path.GetTempPath(), "selsania-unused.json"));
     public BingWallpaperStore BingWallpapers { get; private set; } = new(Path.Combine(Path.GetTempPath(), "selsania-unused.json"));

@@ -796,7 +796,7 @@ public partial class MainWindow : Window
     /// the target folder, overwrites any existing file at `path` with a PNG of the visible page,
     /// and returns the same path.
     /// </summary>
-    public async System.Threading.Tasks.Task<string?> CaptureAsync(string path)
+    public async Task<string?> CaptureAsync(string path)
     {
         var core = _shell.ActiveTab?.Core;
         if (core is null)

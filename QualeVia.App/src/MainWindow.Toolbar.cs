@@ -803,7 +803,7 @@ public partial class MainWindow
     private void OnThemeChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_syncingSettings) return;
-        _shell.SetTheme((QualeVia.Core.Models.ThemeMode)ThemeBox.SelectedIndex);
+        _shell.SetTheme((ThemeMode)ThemeBox.SelectedIndex);
         // A theme change also marks the home view dirty.
         _homeDirty = true;
     }

@@ -313,14 +313,14 @@ public partial class MainWindow : Window
             // the file is missing or the calendar day moved.
             bool pinnedCached = _shell.Settings.BingWallpaperPinned &&
                                 !string.IsNullOrEmpty(_shell.Settings.BingWallpaperDate);
-            bool missingFile = !System.IO.File.Exists(_shell.Settings.WallpaperPath);
+            bool missingFile = !File.Exists(_shell.Settings.WallpaperPath);
             if (pinnedCached)
             {
                 // A pinned image whose file is missing is fetched again without interaction.
                 if (missingFile) RefreshBingAsync(interactive: false);
             }
             else if (missingFile || !string.Equals(_shell.Settings.BingWallpaperDate,
-                QualeVia.Core.Models.BingWallpaperPolicy.TodayKey(), StringComparison.Ordinal))
+                BingWallpaperPolicy.TodayKey(), StringComparison.Ordinal))
                 RefreshBingAsync(interactive: true);
         }
 

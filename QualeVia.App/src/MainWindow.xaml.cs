@@ -230,7 +230,7 @@ public partial class MainWindow : Window
 
         // Invariant formatting keeps the digits the same in every culture. A count of 0 shows no
         // number at all.
-        ShieldCount.Text = blocked > 0 ? blocked.ToString(System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
+        ShieldCount.Text = blocked > 0 ? blocked.ToString(CultureInfo.InvariantCulture) : string.Empty;
         ShieldButton.ToolTip = $"本次会话已阻止 {_shell.TotalBlocked} 项请求";
 
         // The site popup fields are refreshed only while it is open. Its contents are filled from
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
         // badge. Finished or failed rows are not counted.
         int activeCount = _shell.Downloads.Count(row => row.CanPause || row.CanResume);
         DownloadBadge.Visibility = activeCount > 0 ? Visibility.Visible : Visibility.Collapsed;
-        DownloadBadgeText.Text = activeCount.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        DownloadBadgeText.Text = activeCount.ToString(CultureInfo.InvariantCulture);
         DownloadsButton.ToolTip = activeCount > 0 ? $"{activeCount} 个下载进行中" : "下载 (Ctrl+J)";
         UpdateDownloadsEmpty();
     }

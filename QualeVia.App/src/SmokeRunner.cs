@@ -44,7 +44,7 @@ public static partial class SmokeRunner
         // Every fixture, screenshot and the report land in this one folder. Files from a previous
         // run are overwritten by name rather than cleared first.
         var smokeFolder = Path.Combine(AppPaths.StateFolder, "smoke");
-        System.IO.Directory.CreateDirectory(smokeFolder);
+        Directory.CreateDirectory(smokeFolder);
 
         // A single try around all steps: the first exception ends the remaining checks, but the
         // code after the catch still writes smoke.json and shuts down.
@@ -61,7 +61,7 @@ public static partial class SmokeRunner
             // so cleanup never fails the run.
             try
             {
-                foreach (var leftover in System.IO.Directory.EnumerateFiles(
+                foreach (var leftover in Directory.EnumerateFiles(
                              AppPaths.DownloadsFolder, "smoke-download*.txt"))
                 {
                     File.Delete(leftover);
@@ -340,7 +340,7 @@ public static partial class SmokeRunner
 
             // 浏览器扩展（注入层）：写一个最小扩展 → 安装 → content script 真的在页面里跑起来。
             var markerDir = Path.Combine(smokeFolder, "smoke-extension");
-            System.IO.Directory.CreateDirectory(markerDir);
+            Directory.CreateDirectory(markerDir);
             File.WriteAllText(Path.Combine(markerDir, "manifest.json"), """
             {
               "manifest_version": 3,
@@ -567,7 +567,7 @@ public static partial class SmokeRunner
 
             // 本地安装同名扩展应当采纳待选记录。
             var remoteOnlyDir = Path.Combine(smokeFolder, "smoke-remote-only");
-            System.IO.Directory.CreateDirectory(remoteOnlyDir);
+            Directory.CreateDirectory(remoteOnlyDir);
             // The manifest name matches the pending Remote Only record, so installing this folder
             // exercises adoption of a pending remote choice.
             File.WriteAllText(Path.Combine(remoteOnlyDir, "manifest.json"),
@@ -591,7 +591,7 @@ public static partial class SmokeRunner
             void SeedChromeSource(string profileDirectory, string sourceExtensionId, string version, string name)
             {
                 var versionFolder = Path.Combine(chromeRoot, profileDirectory, "Extensions", sourceExtensionId, version);
-                System.IO.Directory.CreateDirectory(versionFolder);
+                Directory.CreateDirectory(versionFolder);
                 File.WriteAllText(Path.Combine(chromeRoot, "Local State"), """
                 {"profile":{"info_cache":{"Default":{"name":"Work"},"Profile 1":{"name":"Research"}}}}
                 """);

@@ -64,8 +64,8 @@ public sealed class WebPopupWindow : Window
         }
         else
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["Brush_page_background"];
-        _view = new WebView2 { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, VerticalAlignment = System.Windows.VerticalAlignment.Stretch };
+        Background = (System.Windows.Media.Brush)Application.Current.Resources["Brush_page_background"];
+        _view = new WebView2 { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch };
         Content = _view;
     }
 
