@@ -18,8 +18,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using System.Windows.Interop;
-using System.Windows.Threading;
 using QualeVia.Core.Models;
 using QualeVia.Core.Policy;
 using QualeVia.Core.Storage;

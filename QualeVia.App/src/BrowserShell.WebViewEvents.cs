@@ -23,7 +23,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 using QualeVia.Core.Models;
 using QualeVia.Core.Policy;
 using QualeVia.Core.Scripts;

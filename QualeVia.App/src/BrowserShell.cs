@@ -20,7 +20,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 using QualeVia.Core.Blocking;
 using QualeVia.Core.Models;
 using QualeVia.Core.Policy;

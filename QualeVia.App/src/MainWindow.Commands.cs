@@ -12,15 +12,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
-using QualeVia.Core;
 using QualeVia.Core.Models;
 using QualeVia.Core.Storage;
-using Point = System.Windows.Point;
 
 namespace QualeVia.App;
 

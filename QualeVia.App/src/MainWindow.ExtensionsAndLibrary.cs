@@ -8,22 +8,10 @@
  * row list per tab and lets a grouped collection view split it into headed sections.
  */
 using System.Diagnostics;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Data;
-using QualeVia.Core.Adblock;
-using QualeVia.Core.Models;
 using QualeVia.Core.Policy;
-using QualeVia.Core.Security;
-using QualeVia.Core.Storage;
-using QualeVia.Core.Translation;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 
 namespace QualeVia.App;

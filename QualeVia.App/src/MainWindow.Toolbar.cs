@@ -14,34 +14,10 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using QualeVia.Core.Extensions;
 using QualeVia.Core.Models;
-using QualeVia.Core.Safety;
 using QualeVia.Core.Storage;
 using QualeVia.Core.Suggestions;
-using Microsoft.Web.WebView2.Core;
-using WpfApplication = System.Windows.Application;
-using WindowsSize = System.Windows.Size;
-using Brush = System.Windows.Media.Brush;
-using Brushes = System.Windows.Media.Brushes;
-using Color = System.Windows.Media.Color;
-using ColorConverter = System.Windows.Media.ColorConverter;
-using ContextMenu = System.Windows.Controls.ContextMenu;
-using DataObject = System.Windows.DataObject;
-using DragDrop = System.Windows.DragDrop;
-using Key = System.Windows.Input.Key;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using Keyboard = System.Windows.Input.Keyboard;
-using MenuItem = System.Windows.Controls.MenuItem;
-using MessageBox = System.Windows.MessageBox;
-using MessageBoxButton = System.Windows.MessageBoxButton;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using Point = System.Windows.Point;
-using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
-using VisualTreeHelper = System.Windows.Media.VisualTreeHelper;
 
 namespace QualeVia.App;
 
@@ -579,7 +555,7 @@ public partial class MainWindow
         // popup open only after the current input event has been processed, even when it was
         // already open.
         popup.IsOpen = false;
-        WpfApplication.Current.Dispatcher.BeginInvoke(new Action(() => popup.IsOpen = true), DispatcherPriority.Background);
+        Application.Current.Dispatcher.BeginInvoke(new Action(() => popup.IsOpen = true), DispatcherPriority.Background);
     }
 
     private void OnAllowSiteToggle(object sender, RoutedEventArgs e)

@@ -9,11 +9,7 @@
  * views.
  */
 using System.IO;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Interop;
 using System.Windows.Threading;
 using QualeVia.Core.Models;
 using QualeVia.Core.Policy;

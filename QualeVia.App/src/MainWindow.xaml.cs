@@ -17,12 +17,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using QualeVia.Core.Models;
 using QualeVia.Core.Policy;
-using QualeVia.Core.Reading;
-using QualeVia.Core.Storage;
 
 namespace QualeVia.App;
 

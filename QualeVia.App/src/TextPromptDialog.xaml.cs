@@ -3,7 +3,6 @@
  * non-blank text, and Ask then returns the trimmed input or null on cancel or close.
  */
 using System.Windows;
-using WpfButton = System.Windows.Controls.Button;
 
 namespace QualeVia.App;
 

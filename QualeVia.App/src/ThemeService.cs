@@ -14,7 +14,6 @@ using WpfApplication = System.Windows.Application;
 using WpfColor = System.Windows.Media.Color;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
-using WpfResourceDictionary = System.Windows.ResourceDictionary;
 using WpfBrush = System.Windows.Media.Brush;
 using WpfWindowInteropHelper = System.Windows.Interop.WindowInteropHelper;
 

@@ -7,7 +7,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using QualeVia.Core.Models;
 
 namespace QualeVia.App;
