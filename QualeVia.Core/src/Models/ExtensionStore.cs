@@ -174,7 +174,7 @@ public sealed class ExtensionStore
             // Values under 10,000,000,000 are read as seconds and multiplied by 1000, so 1,000
             // becomes 1,000,000 ms. Larger values are taken as milliseconds already. A missing or
             // non-positive value uses the current clock.
-            var addedMs = added > 0 ? (added < 10_000_000_000L ? added * 1000L : added) : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var addedMs = added > 0 ? (added < BookmarkStore.MillisecondThreshold ? added * 1000L : added) : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var manifest = ExtensionManifest.Load(folder);
             if (manifest is null)
             {
@@ -310,7 +310,7 @@ public sealed class ExtensionStore
     public void PruneTombstones(long nowMs)
     {
         // 墓碑保留 60 天。
-        var cutoff = nowMs - 5_184_000_000L;
+        var cutoff = nowMs - ExtensionSyncPolicy.TombstoneLifetimeMs;
         // With nowMs = 6,000,000,000 the cutoff is 816,000,000. A tombstone deleted at 800,000,000
         // is dropped, and one deleted at 816,000,000 stays.
         _tombstones.RemoveAll(item => item.DeletedAtMs < cutoff);

@@ -8,6 +8,7 @@
  */
 using System.Text.Json;
 using QualeVia.Core.Models;
+using QualeVia.Core.Storage;
 
 namespace QualeVia.Core.Policy;
 
@@ -160,7 +161,7 @@ public static class SettingsSyncPolicy
             if (ReadInt(root, "readerFontSize") is { } readerFontSize)
             {
                 // Sizes are pinned to 15..21, so 30 becomes 21 and "9" becomes 15.
-                settings.Reader.FontSize = (int)Math.Clamp(readerFontSize, 15L, 21L);
+                settings.Reader.FontSize = (int)Math.Clamp(readerFontSize, ReaderSettings.MinFontSize, ReaderSettings.MaxFontSize);
                 changed = true;
             }
             if (ReadInt(root, "readerLineHeight") is { } readerLineHeight)
@@ -247,7 +248,7 @@ public static class SettingsSyncPolicy
         // Positive values below ten billion are taken as seconds and scaled, so 1700000000 becomes
         // 1700000000000. Larger values pass as milliseconds; fractional numbers and unparsable
         // strings give 0.
-        return value > 0 && value < 10_000_000_000L ? value * 1000L : value;
+        return value > 0 && value < BookmarkStore.MillisecondThreshold ? value * 1000L : value;
     }
 
     /// <summary>

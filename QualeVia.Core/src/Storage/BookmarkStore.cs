@@ -41,7 +41,7 @@ public sealed class BookmarkStore
     /// Timestamps below this are read as seconds and multiplied by 1000, so 1_700_000_000 becomes
     /// 1_700_000_000_000. Values at or above it are taken as milliseconds already.
     /// </summary>
-    private const long MillisecondThreshold = 10_000_000_000L;
+    internal const long MillisecondThreshold = 10_000_000_000L;
     /// <summary>
     /// Target file for Save; Load binds it even when it returns an empty store.
     /// </summary>
