@@ -78,7 +78,7 @@ public static class SettingsSyncPolicy
     /// Applies a pushed settings payload. Returns whether any setting changed,
     /// together with the remote timestamp.
     /// </summary>
-    public static (bool found, long timestampMs) ApplyRemote(BrowserSettings settings, string payloadJson)
+    public static (bool changed, long timestampMs) ApplyRemote(BrowserSettings settings, string payloadJson)
     {
         // Blank, malformed or non-object input yields (false, 0) and leaves the settings
         // untouched.

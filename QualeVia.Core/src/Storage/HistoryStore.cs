@@ -61,11 +61,11 @@ public sealed class HistoryStore
         // visit, the entry just added is the one removed.
         if (_entries.Count > Capacity)
         {
-            var oldest = _entries
+            var leastVisited = _entries
                 .OrderBy(entry => entry.Visits)
                 .ThenBy(entry => entry.VisitedAtUnix)
                 .First();
-            _entries.Remove(oldest);
+            _entries.Remove(leastVisited);
         }
 
         return true;
