@@ -26,9 +26,7 @@ public static class ExtensionPolicy
         }
         try
         {
-            var full = Path.GetFullPath(path.Trim());
-            var trimmed = Path.TrimEndingDirectorySeparator(full);
-            return trimmed;
+            return Path.TrimEndingDirectorySeparator(Path.GetFullPath(path.Trim()));
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException or System.Security.SecurityException)
         {

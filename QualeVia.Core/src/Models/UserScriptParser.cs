@@ -26,8 +26,8 @@ public static class UserScriptParser
         var parsed = new ParsedUserScript { Name = fallbackName, SourceCode = source };
         // Localised values are held apart so they win whether they appear before or after the
         // plain key.
-        var localizedName = (string?)null;
-        var localizedDescription = (string?)null;
+        string? localizedName = null;
+        string? localizedDescription = null;
         var inBlock = false;
         foreach (var raw in source.Split('\n'))
         {
@@ -113,9 +113,9 @@ public static class UserScriptParser
         }
         // Chinese-localised names win over the default ones.
         if (!string.IsNullOrWhiteSpace(localizedName))
-            parsed.Name = localizedName!;
+            parsed.Name = localizedName;
         if (!string.IsNullOrWhiteSpace(localizedDescription))
-            parsed.Description = localizedDescription!;
+            parsed.Description = localizedDescription;
         if (parsed.Name.Length == 0) parsed.Name = fallbackName;
         // A userscript with no @match runs everywhere; give it the universal pattern.
         if (parsed.Matches.Count == 0)

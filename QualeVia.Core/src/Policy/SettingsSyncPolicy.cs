@@ -124,13 +124,12 @@ public static class SettingsSyncPolicy
                 // Non-string items are skipped; hosts are trimmed, lowercased, stripped of blanks
                 // and de-duplicated in first-seen order, so [" A.com ", "a.com", 1] becomes
                 // ["a.com"]. An empty array clears the list and still counts as a change.
-                var hosts = allowlist.EnumerateArray()
+                settings.BlockAllowHosts = allowlist.EnumerateArray()
                     .Where(item => item.ValueKind == JsonValueKind.String)
                     .Select(item => (item.GetString() ?? string.Empty).Trim().ToLowerInvariant())
                     .Where(host => host.Length > 0)
                     .Distinct(StringComparer.Ordinal)
                     .ToList();
-                settings.BlockAllowHosts = hosts;
                 changed = true;
             }
             if (ReadBool(root, "quickSitesEnabled") is { } quickSites)
