@@ -1,7 +1,6 @@
 /* Extension ledger: legacy array migration, tombstones, normalizing and pending records. */
 using System.Text.Json;
 using QualeVia.Core.Models;
-using QualeVia.Core.Policy;
 
 namespace QualeVia.Tests;
 

@@ -7,8 +7,6 @@
  * error text instead of exceptions.
  */
 using System.IO.Compression;
-using System.Security.Cryptography;
-using QualeVia.Core.Policy;
 
 namespace QualeVia.Core.Models;
 

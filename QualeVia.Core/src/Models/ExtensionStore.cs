@@ -8,7 +8,6 @@
  * of at most 32 entries and 32 pending records, and no tombstone older than 60 days.
  */
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using QualeVia.Core.Policy;
 using QualeVia.Core.Storage;
 

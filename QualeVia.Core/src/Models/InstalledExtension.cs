@@ -6,10 +6,8 @@
  * are computed for display and are not stored. CanRunOn combines the enabled, pending,
  * private-window and host settings into one decision per address.
  */
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using QualeVia.Core.Policy;
-using QualeVia.Core.Storage;
 
 namespace QualeVia.Core.Models;
 

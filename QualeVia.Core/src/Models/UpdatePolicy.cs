@@ -2,6 +2,7 @@
  * Rules for app updates: reads update.json into an UpdateManifest, compares dotted version
  * numbers, picks the local file name of a downloaded package and checks its SHA-256 digest.
  */
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 using QualeVia.Core.Policy;
@@ -98,8 +99,8 @@ public static class UpdatePolicy
         var numbers = new int[parts.Length];
         for (var index = 0; index < parts.Length; index++)
         {
-            if (!int.TryParse(parts[index], System.Globalization.NumberStyles.None,
-                    System.Globalization.CultureInfo.InvariantCulture, out numbers[index]))
+            if (!int.TryParse(parts[index], NumberStyles.None,
+                    CultureInfo.InvariantCulture, out numbers[index]))
             {
                 return null;
             }

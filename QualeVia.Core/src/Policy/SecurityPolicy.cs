@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using QualeVia.Core.Storage;
 
 namespace QualeVia.Core.Policy;
 
@@ -152,7 +153,7 @@ public sealed class SettingsSyncBaseDocument
     /// A null result from the store gives an empty document whose HasPayload is false.
     /// </summary>
     public static SettingsSyncBaseDocument Load(string path) =>
-        QualeVia.Core.Storage.JsonStore.Load<SettingsSyncBaseDocument>(path) ?? new();
+        JsonStore.Load<SettingsSyncBaseDocument>(path) ?? new();
 
     public void Remember(string payloadJson, long updatedAtMs, int version)
     {
@@ -164,5 +165,5 @@ public sealed class SettingsSyncBaseDocument
         Version = version;
     }
 
-    public void Save(string path) => QualeVia.Core.Storage.JsonStore.Save(path, this);
+    public void Save(string path) => JsonStore.Save(path, this);
 }

@@ -7,6 +7,7 @@
  * heights and timestamps both ways so the two directions agree.
  */
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using QualeVia.Core.Models;
 using QualeVia.Core.Storage;
 
@@ -254,12 +255,12 @@ public static class SettingsSyncPolicy
     /// Rebuilds a JSON node as plain dictionaries, lists, strings, bools and numbers that a
     /// serializer can write back. A JSON null becomes null.
     /// </summary>
-    private static object? ToPlainObject(System.Text.Json.Nodes.JsonNode? node) => node switch
+    private static object? ToPlainObject(JsonNode? node) => node switch
     {
         null => null,
-        System.Text.Json.Nodes.JsonObject obj => obj.ToDictionary(pair => pair.Key, pair => ToPlainObject(pair.Value)),
-        System.Text.Json.Nodes.JsonArray array => array.Select(ToPlainObject).ToList(),
-        System.Text.Json.Nodes.JsonValue scalar => scalar.GetValueKind() switch
+        JsonObject obj => obj.ToDictionary(pair => pair.Key, pair => ToPlainObject(pair.Value)),
+        JsonArray array => array.Select(ToPlainObject).ToList(),
+        JsonValue scalar => scalar.GetValueKind() switch
         {
             JsonValueKind.String => scalar.GetValue<string?>(),
             JsonValueKind.True => true,
@@ -270,7 +271,7 @@ public static class SettingsSyncPolicy
         _ => null,
     };
 
-    private static object WholeOrDouble(System.Text.Json.Nodes.JsonValue scalar)
+    private static object WholeOrDouble(JsonValue scalar)
     {
         var value = scalar.GetValue<double>();
         // Whole numbers become long, so 3.0 is written back as 3 while 2.5 stays double.
@@ -279,7 +280,7 @@ public static class SettingsSyncPolicy
         return Math.Floor(value) == value && Math.Abs(value) < 9e15 ? (object)(long)value : value;
     }
 
-    private static System.Text.Json.Nodes.JsonObject? ParseDocument(string? payloadJson)
+    private static JsonObject? ParseDocument(string? payloadJson)
     {
         if (string.IsNullOrWhiteSpace(payloadJson))
         {
@@ -288,7 +289,7 @@ public static class SettingsSyncPolicy
         try
         {
             // The as cast turns a valid array or scalar root into null, just like a parse failure.
-            return System.Text.Json.Nodes.JsonNode.Parse(payloadJson) as System.Text.Json.Nodes.JsonObject;
+            return JsonNode.Parse(payloadJson) as JsonObject;
         }
         catch (JsonException)
         {

@@ -12,8 +12,6 @@ namespace QualeVia.Core.Storage;
 
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using QualeVia.Core.Compat;
-using QualeVia.Core.Sync;
 
 /// <summary>Durable desktop bookmark store with local tombstones for multi-device sync.</summary>
 public sealed class BookmarkStore
