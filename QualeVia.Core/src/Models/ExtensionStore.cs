@@ -173,7 +173,7 @@ public sealed class ExtensionStore
             // Values under 10,000,000,000 are read as seconds and multiplied by 1000, so 1,000
             // becomes 1,000,000 ms. Larger values are taken as milliseconds already. A missing or
             // non-positive value uses the current clock.
-            var addedMs = added > 0 ? (added < BookmarkStore.MillisecondThreshold ? added * 1000L : added) : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var addedMs = BookmarkStore.NormalizeTimestamp(added, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             var manifest = ExtensionManifest.Load(folder);
             if (manifest is null)
             {
